@@ -1,0 +1,51 @@
+using System;
+
+using System.Data;
+using System.Data.SqlClient;
+
+using JalveRel.Tool;
+using JalveRel.Metric;
+
+namespace JalveRel.DB
+{
+    class ExplainMySQL : ExplainBase, ISQLExplain, IDisposable
+    {
+        public override void RunExplainPlan(Metric.Sql sql)
+        {
+            int matchIndex = sql.Statement.IndexOf(sql.Operation, StringComparison.OrdinalIgnoreCase);
+            if (matchIndex == -1)
+            {
+                return;
+            }
+
+            if (matchIndex == 0)
+            {
+                command.CommandText = "EXPLAIN " + sql.Statement;
+            }
+            else
+            {
+                command.CommandText = sql.Statement.Substring(0, matchIndex) + " EXPLAIN " + sql.Statement.Substring(matchIndex);
+            }
+            ExecuteAndParseResults(sql);
+        }
+
+
+
+        public static bool IsExplainSupported(String Operation)
+        {
+            return "SELECT".Equals( Operation );
+        }
+
+        public ExplainMySQL(IDbCommand idb)
+            : base(idb)
+        {
+        }
+
+        public override void Dispose()
+        {
+            using (this.connection)
+            {
+            }
+        }
+    }
+}

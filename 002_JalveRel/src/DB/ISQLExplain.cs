@@ -1,0 +1,7 @@
+namespace JalveRel.DB
+{
+    public interface ISQLExplain
+    {
+        void RunExplainPlan(Metric.Sql sql);
+    }
+}
