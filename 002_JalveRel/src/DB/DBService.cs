@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using JalveRel.IO;
-using JalveRel.IO.ConfigItem;
+using static JalveRel.IO.ConfigItem;
 using JalveRel.Tool;
 
 namespace JalveRel.DB

@@ -46,7 +46,7 @@ namespace JalveRel.DB
                         if (rows == 0)
                         {
                             sb.Append("{\"dialect\":\"");
-                            sb.Append(sql.Db);
+                            sb.Append(sql.DBType);
                             sb.Append("\",\"keys\":[");
 
                             for (int i = 0; i < reader.FieldCount; i++)

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using JalveRel.Tool;
 using JalveRel.Metric;
-using JalveRel.Timer;
 using System.Web;
 using System.Security.Policy;
-using JalveRel.Method;
 
 namespace JalveRel.IO
 {

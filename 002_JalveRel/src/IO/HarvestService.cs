@@ -457,7 +457,7 @@ namespace JalveRel.IO
                                 assembly_name = "App_Web_*";
                             }
                         }
-                        foreach (Module module in assembly.GetModules())
+                        foreach (System.Reflection.Module module in assembly.GetModules())
                         {
                             try
                             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using JalveRel.IO.Data;
 using JalveRel.Metric;
-using JalveRel.Method;
 using JalveRel.Tool;
 
 namespace JalveRel.IO

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 
 using JalveRel.Tool;
-using JalveRel.Tool.Constant;
+using static JalveRel.Tool.Constant;
 
 namespace JalveRel.Metric
 {

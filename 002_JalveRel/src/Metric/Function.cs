@@ -1,5 +1,5 @@
 using System;
-using JalveRel.Tool.Constant;
+using static JalveRel.Tool.Constant;
 
 namespace JalveRel.Metric
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using JalveRel.Tool;
-using JalveRel.Tool.Constant;
+using static JalveRel.Tool.Constant;
 using JalveRel.IO;
 
 namespace JalveRel.Metric

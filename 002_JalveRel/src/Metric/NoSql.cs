@@ -1,7 +1,6 @@
 using System;
 
 using JalveRel.Tool;
-using JalveRel.Tool.Constant;
 
 namespace JalveRel.Metric
 {

@@ -6,7 +6,7 @@ using System.Diagnostics;
 using System.Net;
 
 using JalveRel.Tool;
-using JalveRel.Tool.Constant;
+using static JalveRel.Tool.Constant;
 
 namespace JalveRel.Metric
 {

@@ -3,7 +3,7 @@ using System.Web;
 using System.Diagnostics;
 using JalveRel.Tool;
 using JalveRel.IO;
-using JalveRel.Tool.Constant;
+using static JalveRel.Tool.Constant;
 using System.Text;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -513,12 +513,12 @@ namespace JalveRel.Metric
 
             //set tracer
             int thresholdTicks = Math.Max(ForceTrace ? 1 : Config.action_tracer_action_threshold, Time.DiffTicks(StartTicks)) / 100;
-            // The root is always kept, types below Request are always kept, and so is anything
-            // carrying an exception; Request and higher types are kept only if slower than the
+            // The root is always kept, types below HTTP are always kept, and so is anything
+            // carrying an exception; HTTP and higher types are kept only if slower than the
             // threshold.
             if (function.Level == 0 ||
-                ((int)function.FunctionType >= (int)FunctionType.Request && functionMetric > thresholdTicks) ||
-                ((int)function.FunctionType < (int)FunctionType.Request || function.Exception != null))
+                ((int)function.FunctionType >= (int)FunctionType.HTTP && functionMetric > thresholdTicks) ||
+                ((int)function.FunctionType < (int)FunctionType.HTTP || function.Exception != null))
                 CallTree.Add(function);
             // remove function in CallStack
             if (CallStack.Count > 0 && CallStack.Pop() == function)
@@ -599,6 +599,24 @@ namespace JalveRel.Metric
             sb.Append(this.Code);
             sb.Append("}}");
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// Sends this action's transaction data to the caller in the X-Jalverel-Tx-Data header.
+        /// </summary>
+        public void SendTransactionData(HttpResponse response)
+        {
+            string jalverelData = getTransactionData();
+            if (string.IsNullOrEmpty(jalverelData)) return;
+            try
+            {
+                response.AppendHeader(X_JALVEREL_DATA, jalverelData);
+                if (Notify.DebugEnabled) Notify.Debug(string.Format("set response header: {0}={1} ", X_JALVEREL_DATA, jalverelData));
+            }
+            catch (Exception ex)
+            {
+                Notify.Debug("set response header Exception: " + ex.ToString());
+            }
         }
 
         public void SendRUMCookie(HttpResponse response)

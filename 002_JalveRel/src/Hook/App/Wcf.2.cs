@@ -4,7 +4,6 @@ using System.Security.Principal;
 using System.Web;
 using JalveRel.Metric;
 using JalveRel.Tool;
-using JalveRel.Tool.Constant;
 namespace JalveRel.Hook.App
 {  
     public class Wcf
@@ -45,13 +44,13 @@ namespace JalveRel.Hook.App
                             IgnoreOuterAction(args[4]);
                         }
 
-                        Metric.Action action = Metric.Action.CreateContextAction(app);
+                        Metric.TAction action = Metric.TAction.CreateContextAction(app);
                         string mName = beginMethod.ToString();
                         action.URI = string.Format("{0}/{1}", interfaceName, mName);
                         // "%2F" keeps the interface and method as one name segment.
                         action.ActionName = string.Format("WCF/{0}%2F{1}", interfaceName, mName);
                         // Frozen stops later hooks from renaming this action.
-                        action.NamingLevel = Metric.Action.NameLevel.Frozen;
+                        action.NamingLevel = Metric.TAction.NameLevel.Frozen;
 
                         Notify.Debug(string.Format("JalverelBeginWCF:{0}", action.URI));
                         return new Wcf();
@@ -72,7 +71,7 @@ namespace JalveRel.Hook.App
             if (result != null)
             {
                 // AsyncResult.context 属性类型为HttpApplication
-                Metric.Action action = Metric.Action.GetContextAction(((HttpApplication)result).Context);
+                Metric.TAction action = Metric.TAction.GetContextAction(((HttpApplication)result).Context);
                 if (action != null)
                 {
                     action.Ignored = true;//forceName
@@ -83,7 +82,7 @@ namespace JalveRel.Hook.App
         {
             try
             {
-                Metric.Action action = Metric.Action.GetContextAction();
+                Metric.TAction action = Metric.TAction.GetContextAction();
                 if (action != null)
                 {
                     // Only the first error is kept; reflection wrappers are unwrapped to the
@@ -102,7 +101,7 @@ namespace JalveRel.Hook.App
                     action.Server = JalveRel.Tool.Time.DiffTicks(action.StartTicks);
                     action.Finish();
                     action.addMetricToQueue();
-                    Metric.Action.ClearContextAction();
+                    Metric.TAction.ClearContextAction();
                 }
             }
             catch(Exception ex)

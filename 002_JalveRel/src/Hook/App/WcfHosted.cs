@@ -3,7 +3,6 @@ using System.Security.Principal;
 using System.Web;
 using JalveRel.Metric;
 using JalveRel.Tool;
-using JalveRel.Tool.Constant;
 namespace JalveRel.Hook.App
 {  
     public class WcfHosted
@@ -25,7 +24,7 @@ namespace JalveRel.Hook.App
                     if (context != null)
                     {
                         HttpContext httpContext = ((HttpApplication)context).Context;
-                        Metric.Action action = Metric.Action.GetContextAction(httpContext);
+                        Metric.TAction action = Metric.TAction.GetContextAction(httpContext);
                         if (action != null)
                         {
                             action.Ignored = true;//forceName

@@ -25,7 +25,7 @@ namespace JalveRel.Hook.App
                     {
                         HttpContext httpContext = ((HttpApplication)context).Context;
                         string itemKey = "jalverel.outeraction";
-                        Metric.Action action = (Metric.Action)httpContext.Items[itemKey];
+                        Metric.TAction action = (Metric.TAction)httpContext.Items[itemKey];
                         if (action != null)
                         {
                             if (!string.IsNullOrEmpty(action.TransactionParent))

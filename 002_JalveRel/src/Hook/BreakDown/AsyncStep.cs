@@ -1,7 +1,7 @@
 using System;
 using System.Web;
 using JalveRel.Tool;
-using JalveRel.Tool.Constant;
+using static JalveRel.Tool.Constant;
 using JalveRel.Metric;
 
 namespace JalveRel.Hook.BreakDown

@@ -1,7 +1,6 @@
 using System;
 using JalveRel.Tool;
 using JalveRel.IO;
-using JalveRel.Tool.Constant;
 using JalveRel.Metric;
 
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using JalveRel.DB;
 using JalveRel.IO;
-using JalveRel.Tool.Constant;
+using static JalveRel.Tool.Constant;
 using JalveRel.Metric;
 using JalveRel.Tool;
 using System.Diagnostics;

@@ -4,7 +4,6 @@ using JalveRel.IO;
 using JalveRel.Metric;
 
 using System.Net;
-using JalveRel.Tool.Constant;
 using JalveRel.DB;
 using JalveRel.Tool;
 

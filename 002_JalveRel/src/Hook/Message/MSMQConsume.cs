@@ -4,7 +4,6 @@ using System.Reflection;
 
 using JalveRel.Metric;
 using JalveRel.Tool;
-using JalveRel.Hook.TSerialization;
 namespace JalveRel.Hook.Message
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using JalveRel.Tool;
-using JalveRel.Tool.Constant;
 using JalveRel.Metric;
 
 namespace JalveRel.Hook.Message

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using JalveRel.Tool;
 using JalveRel.Metric;
-using JalveRel.Hook.TSerialization;
 namespace JalveRel.Hook.Message
 {
     /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using JalveRel.Metric;
 using JalveRel.Tool;
-using JalveRel.Tool.Constant;
 
 namespace JalveRel.Hook.Message
 {

@@ -5,7 +5,7 @@ using System.Text;
 
 using JalveRel.Metric;
 using JalveRel.Tool;
-using JalveRel.Tool.Constant;
+using static JalveRel.Tool.Constant;
 
 namespace JalveRel.IO.Data
 {

@@ -403,7 +403,7 @@ namespace JalveRel.IO.Data
                 }
 
             // update action.Error
-            Error error = action.Error;
+            UniqueException error = action.Error;
             if (error != null)
             {
                 foreach (string counterName in error.GeneralName(action.ActionName, action.IsWebAction))
