@@ -227,6 +227,7 @@ namespace CALVELIO
             this.codeList.TileSize = new Size(168, 1);
             this.codeList.UseCompatibleStateImageBehavior = false;
             this.codeList.View = View.Details;
+            this.codeList.KeyDown += new KeyEventHandler(this.codeList_KeyDown);
             // 
             // columnWCF
             // 

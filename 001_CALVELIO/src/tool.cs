@@ -9,6 +9,7 @@ using System.Management;
 using System.Security.AccessControl;
 using Microsoft.Win32;
 using System.Threading;
+using JalveRel.Tool;
 
 namespace CALVELIO
 {
@@ -90,9 +91,9 @@ namespace CALVELIO
 
         public static void UninstallGAC()
         {
-            Publish instpub = new Publish();            
             try
             {
+                Publish instpub = new Publish();
                 instpub.GacRemove(tool.GetHomePath() +"\\JalveRel.dll");
             }
             catch (Exception ex)
@@ -102,9 +103,10 @@ namespace CALVELIO
 
         public static void InstallGAC()
         {
-            Publish instpub = new Publish();
+            Publish instpub = null;
             try
             {
+                instpub = new Publish();
                 instpub.GacInstall(tool.GetHomePath() +"\\ICSharpCode.SharpZipLib.dll");
             }
             catch (Exception ex)
@@ -127,9 +129,17 @@ namespace CALVELIO
                 string filename = tool.getProfilerFullPath(USE64Bit);
                 tool.RunExe(regPath, "/s /u \"" + filename + "\"");
                 
-                regPath = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.System)) + "\\SysWOW64\\regsvr32.exe";
-                filename = tool.getProfilerFullPath(USE32Bit);
-                tool.RunExe(regPath, "/s /u \"" + filename + "\"");
+                // Where the system folder has no parent the 32-bit step is skipped, as RunExe
+                // swallows a failed run.
+                try
+                {
+                    regPath = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.System)) + "\\SysWOW64\\regsvr32.exe";
+                    filename = tool.getProfilerFullPath(USE32Bit);
+                    tool.RunExe(regPath, "/s /u \"" + filename + "\"");
+                }
+                catch (Exception ex)
+                {
+                }
             }
             else
             {
@@ -146,9 +156,17 @@ namespace CALVELIO
                 string filename = tool.getProfilerFullPath(USE64Bit);
                 tool.RunExe(regPath, "/s \"" + filename + "\"");
 
-                regPath = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.System)) + "\\SysWOW64\\regsvr32.exe";
-                filename = tool.getProfilerFullPath(USE32Bit);
-                tool.RunExe(regPath, "/s \"" + filename + "\"");
+                // Where the system folder has no parent the 32-bit step is skipped, as RunExe
+                // swallows a failed run.
+                try
+                {
+                    regPath = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.System)) + "\\SysWOW64\\regsvr32.exe";
+                    filename = tool.getProfilerFullPath(USE32Bit);
+                    tool.RunExe(regPath, "/s \"" + filename + "\"");
+                }
+                catch (Exception ex)
+                {
+                }
             }
             else
             {
@@ -473,14 +491,14 @@ namespace CALVELIO
 
             bool IsModified;
             DirectoryInfo dInfo = new DirectoryInfo(FileName);
-            DirectorySecurity dSecurity = dInfo.GetAccessControl();
             //Inheritance 作用域
             InheritanceFlags _With = InheritanceFlags.None;
             _With = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
             FileSystemAccessRule AccessRule = new FileSystemAccessRule(Account, Rights, _With, PropagationFlags.None, AccessControlType.Allow);
-            dSecurity.ModifyAccessRule(AccessControlModification.Add, AccessRule, out IsModified);
             try
             {
+                DirectorySecurity dSecurity = dInfo.GetAccessControl();
+                dSecurity.ModifyAccessRule(AccessControlModification.Add, AccessRule, out IsModified);
                 dInfo.SetAccessControl(dSecurity);
             }
             catch (Exception t)
@@ -771,13 +789,7 @@ namespace CALVELIO
 
         public static bool HasInvalidChar(string value)
         {
-            for (int i = 0; i < value.Length; i++)
-            {
-                char c = value[i];
-                if (c < '-' || c > 'z') return true;
-                if (c > ':' && c < 'A') return true;
-            }
-            return false;
+            return Strings.HasInvalidChar(value);
         }
 
         public static bool WrongInputFormat(string value)

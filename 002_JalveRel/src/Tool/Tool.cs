@@ -220,9 +220,19 @@ namespace JalveRel.Tool
 
         [DllImport("kernel32")]
         private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
+        [DllImport("kernel32")]
+        private static extern int WritePrivateProfileString(string section, string key, string val, string filePath);
         public Ini(string path)
         {
             sPath = path;
+        }
+
+        /// <summary>
+        /// Writes under the same empty section that Read uses; a null value deletes the key.
+        /// </summary>
+        public void Write(string key, string value)
+        {
+            WritePrivateProfileString("", key, value, sPath);
         }
 
         public string Read(string key)
