@@ -9,11 +9,11 @@ namespace JalveRel.Tests
     /// </summary>
     public abstract class AgentHome
     {
-        public static readonly string Path;
+        public static readonly string Home;
 
         static AgentHome()
         {
-            Path = Create();
+            Home = Create();
         }
 
         private static string Create()
@@ -32,7 +32,7 @@ namespace JalveRel.Tests
 
         public static string Log
         {
-            get { return File.ReadAllText(System.IO.Path.Combine(Path, "log", "agent.log")); }
+            get { return File.ReadAllText(System.IO.Path.Combine(Home, "log", "agent.log")); }
         }
     }
 }

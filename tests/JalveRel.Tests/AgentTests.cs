@@ -9,7 +9,7 @@ namespace JalveRel.Tests
         [Fact]
         public void GetApplicationReadsSettingsAndWritesTheLog()
         {
-            string home = AgentHome.Path;
+            string home = AgentHome.Home;
             Application app = Agent.Instance.GetApplication("agent-test");
             Assert.Same(app, Agent.Instance.GetApplication("agent-test"));
             Assert.Equal("test-host", Strings.HostName());

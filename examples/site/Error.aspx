@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<% throw new InvalidOperationException("the example page failed on purpose"); %>
