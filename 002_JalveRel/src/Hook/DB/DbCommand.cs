@@ -17,9 +17,11 @@ namespace JalveRel.Hook.DB
 	public class DbCommand
 	{
 		public Sql sql;
+		private IDbCommand command;
 
 		public void Init(TAction action, string methodName, System.Data.IDbCommand command)
 		{
+			this.command = command;
 			sql  = new Sql();
 			sql.MethodName = methodName;
 			sql.DBType = DBService.GetDatabaseType(command.Connection);
@@ -84,10 +86,30 @@ namespace JalveRel.Hook.DB
 						// A stack trace is captured only for slow statements above the threshold.
 						// Skipping one frame leaves this hook out of the trace.
 						sql.Stack = JsonSerialize.From(new StackTrace(1, true));
+						Explain();
 					}
 					action.SetSQL(sql);
 					action.FunctionLeave(sql);
 				}
+			}
+			catch (Exception ex)
+			{
+				Notify.Error(ex.ToString());
+			}
+		}
+
+		/// <summary>
+		/// A slow statement gets an explain plan where its dialect has an explainer for its
+		/// operation; a failed explain is only logged.
+		/// </summary>
+		private void Explain()
+		{
+			try
+			{
+				if (sql.DBType == MySQL && ExplainMySQL.IsExplainSupported(sql.Operation))
+					using (ExplainBase explain = new ExplainMySQL(command)) explain.RunExplainPlan(sql);
+				else if (sql.DBType == SQLServer && ExplainSQLServer.IsExplainSupported(sql.Operation))
+					using (ExplainBase explain = new ExplainSQLServer(command)) explain.RunExplainPlan(sql);
 			}
 			catch (Exception ex)
 			{
