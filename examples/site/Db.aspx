@@ -24,7 +24,7 @@
         catch (Exception ex)
         {
             if (hook != null) ((JalveRel.Hook.DB.DbCommand)hook).Leave(ex);
-            throw;
+            Response.Write("failed: " + Server.HtmlEncode(ex.Message) + "<br>");
         }
         Response.Write("rows: " + rows);
     }
