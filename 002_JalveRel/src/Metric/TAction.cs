@@ -409,7 +409,6 @@ namespace JalveRel.Metric
                 Url = url,
                 StatusCode = statusCode,
                 ResponseHashCode = responseHashCode,
-                TransactionData = txData,
                 MethodName = "System.Net.HttpWebRequest::GetResponse"
             };
             // A quoted "tr" after the start of the child data means the called service traced,
@@ -421,6 +420,8 @@ namespace JalveRel.Metric
             // A status code of 0 marks the call finished at once. Otherwise sumExternal is only
             // added later, in SetHttpResponse or SetHttpStream.
             external.Metric = Time.DiffTicks(start, external.EndTicks);
+            // The callee's data is read after Metric, which bounds the queue time it may add.
+            external.TransactionData = txData;
             external.finished = statusCode == 0;
             ExternalList.Add(external);
             FunctionEnter(external);
