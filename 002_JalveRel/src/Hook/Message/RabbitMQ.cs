@@ -97,12 +97,20 @@ namespace JalveRel.Hook.Message
         /// </summary>
         public void Leave(object returnValue, object[] outValues)
         {
-            // This runs before the null check on outValues, so a null array throws here and is not
-            // caught.
-            byte[] body = Tool.Reflection.GetProperty(outValues[2], "Body") as byte[];
-            if (null != returnValue && null != outValues && (bool)returnValue && null != body && body.Length > 0)
+            try
             {
-                _Leave(outValues[2]);
+                if (null != returnValue && null != outValues && (bool)returnValue)
+                {
+                    byte[] body = Tool.Reflection.GetProperty(outValues[2], "Body") as byte[];
+                    if (null != body && body.Length > 0)
+                    {
+                        _Leave(outValues[2]);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Notify.Error(e.ToString());
             }
         }
 
