@@ -28,14 +28,14 @@ namespace CALVELIO
 
         public static string MainForm_Title(bool enabled)
         {
-            return T("talneria - DotNet", "talneria - DotNet") + (enabled ? T(" (监控已启用)", " (monitoring on)") : T(" (监控未启用)", " (monitoring off)"));
+            return "talneria - DotNet" + (enabled ? T(" (监控已启用)", " (monitoring on)") : T(" (监控未启用)", " (monitoring off)"));
         }
 
         public static string MainForm_IIS() { return T("监控", "Monitor"); }
         public static string MainForm_Config() { return T("配置", "Settings"); }
         public static string MainForm_Start() { return T("启用监控", "Enable monitoring"); }
         public static string MainForm_Stop() { return T("禁用监控", "Disable monitoring"); }
-        public static string MainForm_License() { return T("license key", "license key"); }
+        public static string MainForm_License() { return "license key"; }
         public static string MainForm_Loglevel() { return T("日志级别", "Log level"); }
         public static string MainForm_LogSize() { return T("日志文件大小(MB)", "Log file size (MB)"); }
         public static string MainForm_LogNum() { return T("日志文件数量", "Log file count"); }

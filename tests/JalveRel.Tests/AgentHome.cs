@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using JalveRel.IO;
+using JalveRel.IO.Data;
+using JalveRel.Metric;
 
 namespace JalveRel.Tests
 {
@@ -28,6 +32,32 @@ namespace JalveRel.Tests
                 "local.computername=test-host\n");
             Environment.SetEnvironmentVariable("JALVEREL_NET_HOME", home);
             return home;
+        }
+
+        /// <summary>
+        /// A transaction on this thread, as a request starts one: named by URI, with tracing
+        /// across applications on under the secret "1#3".
+        /// </summary>
+        protected static TAction Transaction(string name)
+        {
+            ConfigItem config = new ConfigItem(name) { jalverel_id_secret = "1#3", transaction_tracer_enabled = true };
+            TAction action = TAction.CreateContextAction(null, new Application(name) { Config = config });
+            action.ActionName = "URI/" + name;
+            action.NamingLevel = TAction.NameLevel.ByURI;
+            return action;
+        }
+
+        /// <summary>
+        /// Finishes the transaction and gives the upload text it makes.
+        /// </summary>
+        protected static string Upload(TAction action)
+        {
+            action.Server = 2000;
+            action.Finish(null);
+            TAction.ClearContextAction(null);
+            PerformanceData data = new PerformanceData();
+            data.SetAction(action);
+            return data.ToJson(new ConcurrentDictionary<string, long>());
         }
 
         public static string Log

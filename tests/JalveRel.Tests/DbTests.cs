@@ -21,13 +21,6 @@ namespace JalveRel.Tests
     {
         const string MariaDb = "Server=127.0.0.1;Port=3306;Database=jalverel;User ID=jalverel;Password=jalverel";
 
-        static TAction Transaction(ConfigItem config)
-        {
-            TAction action = TAction.CreateContextAction(null, new Application("db-test") { Config = config });
-            action.ActionName = "URI/db";
-            return action;
-        }
-
         /// <summary>
         /// Runs the command between the hook's Enter and Leave, as the profiler wraps it.
         /// </summary>
@@ -49,27 +42,16 @@ namespace JalveRel.Tests
             }
         }
 
-        static string Upload(TAction action)
-        {
-            action.Server = 2000;
-            action.Finish(null);
-            TAction.ClearContextAction(null);
-            PerformanceData data = new PerformanceData();
-            data.SetAction(action);
-            return data.ToJson(new ConcurrentDictionary<string, long>());
-        }
-
         [Fact]
         public void CommandsAreTimedNamedTracedWhenSlowAndExplained()
         {
-            ConfigItem config = new ConfigItem("db-test");
-            config.action_tracer_slow_sql_threshold = 300;
             using (MySqlConnection connection = new MySqlConnection(MariaDb))
             {
                 connection.Open();
                 using (MySqlCommand create = new MySqlCommand("CREATE TABLE IF NOT EXISTS orders (id INT PRIMARY KEY, total INT)", connection))
                     create.ExecuteNonQuery();
-                TAction action = Transaction(config);
+                TAction action = Transaction("db");
+                action.Config.action_tracer_slow_sql_threshold = 300;
                 Execute(new MySqlCommand("SELECT id FROM orders WHERE total = 42", connection));
                 Execute(new MySqlCommand("SELECT id, SLEEP(0.4) FROM orders WHERE id = 7 UNION SELECT 1, SLEEP(0.4)", connection));
                 Execute(new MySqlCommand("SELECT missing FROM orders", connection));

@@ -37,31 +37,12 @@ namespace JalveRel.Tests
         public class RestRequest { public string restPath = "/orders/{id}/lines"; }
         public class Invoker { public string MethodName { get { return "Get"; } } }
 
-        static TAction Transaction(string name, int logMessages = 0)
-        {
-            ConfigItem config = new ConfigItem(name) { ExceptionFromLogCount = logMessages };
-            TAction action = TAction.CreateContextAction(null, new Application(name) { Config = config });
-            action.ActionName = "URI/" + name;
-            action.NamingLevel = TAction.NameLevel.ByURI;
-            return action;
-        }
-
         static Application Background()
         {
             Application app = Agent.Instance.GetApplication(Strings.GetAppName());
             app.Config.agent_enabled = true;
             app.Config.mq_enabled = true;
             return app;
-        }
-
-        static string Upload(TAction action)
-        {
-            action.Server = 100;
-            action.Finish(null);
-            TAction.ClearContextAction(null);
-            PerformanceData data = new PerformanceData();
-            data.SetAction(action);
-            return data.ToJson(new ConcurrentDictionary<string, long>());
         }
 
         [Fact]
@@ -111,7 +92,8 @@ namespace JalveRel.Tests
         [Fact]
         public void ErrorsFromLogsKeepTheMessageBudget()
         {
-            TAction action = Transaction("logs-test", logMessages: 2);
+            TAction action = Transaction("logs-test");
+            action.Config.ExceptionFromLogCount = 2;
             object[] info = { null, null, new NLog.LogEventInfo(NLog.LogLevel.Info, "shop", "fine"), null };
             JalveRel.Hook.Error.NLog.Enter("NLog.Logger::WriteToTargets", "", info);
             JalveRel.Hook.Error.NLog.Enter("NLog.Logger::WriteToTargets", "", new object[] { null, null, new NLog.LogEventInfo(NLog.LogLevel.Error, "shop", "nlog message"), null });

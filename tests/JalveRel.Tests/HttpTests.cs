@@ -24,16 +24,6 @@ namespace JalveRel.Tests
             return port;
         }
 
-        static TAction Transaction()
-        {
-            ConfigItem config = new ConfigItem("http-test");
-            config.jalverel_id_secret = "1#5";
-            config.transaction_tracer_enabled = true;
-            TAction action = TAction.CreateContextAction(null, new Application("http-test") { Config = config });
-            action.ActionName = "URI/caller";
-            return action;
-        }
-
         /// <summary>
         /// GetResponse wrapped by Headers and Request, GetResponseStream by Response, Close by
         /// Stream, as the profiler wraps them.
@@ -80,13 +70,13 @@ namespace JalveRel.Tests
                 context.Response.Close();
             });
 
-            TAction action = Transaction();
+            TAction action = Transaction("caller");
             Call("http://127.0.0.1:" + port + "/api?x=1");
             serve.Wait(10000);
             Call("http://127.0.0.1:" + FreePort() + "/closed");
             listener.Stop();
 
-            Assert.Equal("1#5;c=1;x=" + action.TransactionId, parent);
+            Assert.Equal("1#3;c=1;x=" + action.TransactionId, parent);
             External ok = action.ExternalList[0];
             Assert.Equal("External/http:%2F%2F127.0.0.1:" + port + "%2Fapi/HttpRequest", ok.MetricName);
             Assert.Equal(200, ok.StatusCode);

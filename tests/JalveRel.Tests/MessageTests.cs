@@ -27,24 +27,6 @@ namespace JalveRel.Tests
         public class Collection { public string FullName { get { return "shop.orders"; } } public Database Database { get { return new Database(); } } }
         public class Database { public string Name { get { return "shop"; } } public Database Server { get { return this; } } public Database Instance { get { return this; } } public string Address { get { return "127.0.0.1:27017"; } } }
 
-        static TAction Transaction(string app)
-        {
-            ConfigItem config = new ConfigItem(app) { jalverel_id_secret = "1#3", transaction_tracer_enabled = true };
-            TAction action = TAction.CreateContextAction(null, new Application(app) { Config = config });
-            action.ActionName = "URI/" + app;
-            return action;
-        }
-
-        static string Upload(TAction action)
-        {
-            action.Server = 100;
-            action.Finish(null);
-            TAction.ClearContextAction(null);
-            PerformanceData data = new PerformanceData();
-            data.SetAction(action);
-            return data.ToJson(new ConcurrentDictionary<string, long>());
-        }
-
         /// <summary>
         /// Runs the call between the hook's Enter and Leave, as the profiler wraps it.
         /// </summary>
