@@ -1,12 +1,10 @@
 using System;
-using System.Collections.Concurrent;
 using System.Data;
 using System.Data.Odbc;
 using System.Data.SqlClient;
 using System.Reflection;
 using JalveRel.DB;
 using JalveRel.IO;
-using JalveRel.IO.Data;
 using JalveRel.Metric;
 using MySqlConnector;
 using Npgsql;

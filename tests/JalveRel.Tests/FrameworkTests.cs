@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -13,7 +12,6 @@ using JalveRel.Hook.Error;
 using JalveRel.Hook.Naming;
 using JalveRel.Hook.Remoting;
 using JalveRel.IO;
-using JalveRel.IO.Data;
 using JalveRel.Metric;
 using JalveRel.Tool;
 using Quartz;

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Messaging;
 using System.Text;
@@ -7,7 +6,6 @@ using System.Threading;
 using JalveRel.Hook.Message;
 using JalveRel.Hook.NOSQL;
 using JalveRel.IO;
-using JalveRel.IO.Data;
 using JalveRel.Metric;
 using JalveRel.Tool;
 using RabbitMQ.Client;

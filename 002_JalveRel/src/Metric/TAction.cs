@@ -604,6 +604,8 @@ namespace JalveRel.Metric
 
         /// <summary>
         /// Sends this action's transaction data to the caller in the X-Jalverel-Tx-Data header.
+        /// AppendHeader can throw once headers are already sent; that failure is logged only at
+        /// debug level so that the caller still finishes the action.
         /// </summary>
         public void SendTransactionData(HttpResponse response)
         {

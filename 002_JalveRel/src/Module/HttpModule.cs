@@ -238,24 +238,7 @@ namespace JalveRel.Module
 
                 if (!action.Ignored && !String.IsNullOrEmpty(action.TransactionParent))
                 {
-                    string jalverelData = action.getTransactionData();
-                    if (!String.IsNullOrEmpty(jalverelData))
-                    {
-                        // AppendHeader can throw once headers are already sent. That failure is
-                        // logged only at debug level so that Finish still runs.
-                        try
-                        {
-                            httpContext.Response.AppendHeader("X-Jalverel-Tx-Data", jalverelData);
-                            if (Notify.DebugEnabled)
-                            {
-                                Notify.Debug(string.Format("set response header: {0}={1} ", "X-Jalverel-Tx-Data", jalverelData));
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            Notify.Debug("set response header Exception: " + ex.ToString());
-                        }
-                    }
+                    action.SendTransactionData(httpContext.Response);
                 }
                 // Finish must come before queueing so the queued metric is complete, and the
                 // context action is cleared last.

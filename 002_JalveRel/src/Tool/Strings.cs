@@ -92,8 +92,8 @@ namespace JalveRel.Tool
         {
             if (string.IsNullOrEmpty(secret) || string.IsNullOrEmpty(trail)) return false;
             int end = trail.IndexOf(';');
-            string sender = end < 0 ? trail : trail.Substring(0, end);
-            return Account(sender).Length > 0 && Account(sender).Equals(Account(secret));
+            string sender = Account(end < 0 ? trail : trail.Substring(0, end));
+            return sender.Length > 0 && sender.Equals(Account(secret));
         }
 
         private static string Account(string secret)
