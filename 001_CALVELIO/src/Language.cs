@@ -40,8 +40,8 @@ namespace CALVELIO
         public static string MainForm_LogSize() { return T("日志文件大小(MB)", "Log file size (MB)"); }
         public static string MainForm_LogNum() { return T("日志文件数量", "Log file count"); }
         public static string MainForm_Assembly() { return T("*用户代码", "*User code"); }
-        public static string MainForm_MustRestart() { return T("重启IIS或WCF服务后才能生效", "Takes effect after IIS or the WCF services restart"); }
-        public static string MainForm_WCF() { return T("监控的WCF服务", "Monitored WCF services"); }
+        public static string MainForm_MustRestart() { return T("重启IIS或WCF服务后才能生效", "Applies after IIS or WCF restarts"); }
+        public static string MainForm_WCF() { return T("监控的WCF服务", "WCF services"); }
         public static string MainForm_HotCode() { return T("*热点代码", "*Hot code"); }
         public static string MainForm_Audit() { return T("审计模式(打印数据日志)", "Audit mode (log the data sent)"); }
         public static string MainForm_SSL() { return T("使用SSL通讯", "Use SSL"); }
@@ -70,7 +70,7 @@ namespace CALVELIO
         public static string UserCode_CreateHint() { return T("请访问应用后稍候，探针将生成用户代码列表", "Visit the application and wait: the agent writes the user-code list"); }
         public static string UserCode_StartProfilerHint() { return T("请先启用监控", "Enable monitoring first"); }
 
-        public static string UserProcess_Title() { return T("指定监控的WCF服务", "Monitored WCF services"); }
+        public static string UserProcess_Title() { return T("指定监控的WCF服务", "WCF services"); }
         public static string UserProcess_WCF() { return T("WCF服务名称", "WCF service name"); }
         public static string UserService_Title() { return T("新增WCF服务", "Add a WCF service"); }
 

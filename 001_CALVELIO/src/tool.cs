@@ -129,17 +129,9 @@ namespace CALVELIO
                 string filename = tool.getProfilerFullPath(USE64Bit);
                 tool.RunExe(regPath, "/s /u \"" + filename + "\"");
                 
-                // Where the system folder has no parent the 32-bit step is skipped, as RunExe
-                // swallows a failed run.
-                try
-                {
-                    regPath = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.System)) + "\\SysWOW64\\regsvr32.exe";
-                    filename = tool.getProfilerFullPath(USE32Bit);
-                    tool.RunExe(regPath, "/s /u \"" + filename + "\"");
-                }
-                catch (Exception ex)
-                {
-                }
+                regPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\SysWOW64\\regsvr32.exe";
+                filename = tool.getProfilerFullPath(USE32Bit);
+                tool.RunExe(regPath, "/s /u \"" + filename + "\"");
             }
             else
             {
@@ -156,17 +148,9 @@ namespace CALVELIO
                 string filename = tool.getProfilerFullPath(USE64Bit);
                 tool.RunExe(regPath, "/s \"" + filename + "\"");
 
-                // Where the system folder has no parent the 32-bit step is skipped, as RunExe
-                // swallows a failed run.
-                try
-                {
-                    regPath = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.System)) + "\\SysWOW64\\regsvr32.exe";
-                    filename = tool.getProfilerFullPath(USE32Bit);
-                    tool.RunExe(regPath, "/s \"" + filename + "\"");
-                }
-                catch (Exception ex)
-                {
-                }
+                regPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\SysWOW64\\regsvr32.exe";
+                filename = tool.getProfilerFullPath(USE32Bit);
+                tool.RunExe(regPath, "/s \"" + filename + "\"");
             }
             else
             {

@@ -1,10 +1,10 @@
 /*
  * Stand-in for the Windows kernel32 functions the agent and the control panel call by P/Invoke
  * (Tool.Ini, Tool.DllWrapper). Built as libkernel32.so and libKernel32.so, because Mono resolves
- * "kernel32" and "Kernel32" case-sensitively. It does the real work: INI files with Windows'
- * semantics (sections, the empty section for keys before any header, case-insensitive names,
- * a null value deletes the key, backslash paths), module lookups through dlopen/dlsym, and the
- * real thread id.
+ * "kernel32" and "Kernel32" case-sensitively. It does the real work: INI files read and written
+ * as the callers use them, key=value lines in the empty section (case-insensitive names, a null
+ * value deletes the key, backslash paths), module lookups through dlopen/dlsym, and the real
+ * thread id.
  */
 #define _GNU_SOURCE
 #include <ctype.h>
@@ -81,59 +81,23 @@ static void free_lines(char **lines, int count)
     free(lines);
 }
 
-/* Whether line i is a section header; its name is copied to name. */
-static int header(const char *line, char *name, size_t size)
-{
-    const char *s = line;
-    while (isspace((unsigned char)*s)) s++;
-    if (*s != '[') return 0;
-    const char *end = strchr(s, ']');
-    if (end == NULL) return 0;
-    snprintf(name, size, "%.*s", (int)(end - s - 1), s + 1);
-    char *t = trim(name);
-    memmove(name, t, strlen(t) + 1);
-    return 1;
-}
-
-/* Whether the line holds key; value points into the line after '='. */
-static int key_line(char *line, const char *key, char **value)
+/* The value after '=' when the line holds key, or NULL. */
+static char *value_of(char *line, const char *key)
 {
     char *eq = strchr(line, '=');
-    if (eq == NULL) return 0;
-    char *s = line;
+    if (eq == NULL) return NULL;
+    char *s = line, *end = eq;
     while (isspace((unsigned char)*s)) s++;
-    if (*s == ';' || *s == '#') return 0;
-    char *end = eq;
     while (end > s && isspace((unsigned char)end[-1])) end--;
-    if ((size_t)(end - s) != strlen(key) || strncasecmp(s, key, end - s) != 0) return 0;
-    *value = eq + 1;
-    return 1;
+    if ((size_t)(end - s) != strlen(key) || strncasecmp(s, key, end - s) != 0) return NULL;
+    return eq + 1;
 }
 
-/* Finds key in section: the line index, or -1. last is set to the section's last line. */
-static int find(char **lines, int count, const char *section, const char *key, int *first, int *last)
+/* The index of the line that holds key, or -1. */
+static int find(char **lines, int count, const char *key)
 {
-    char name[512] = "";
-    int in = section[0] == '\0';
-    *first = in ? 0 : -1;
-    *last = -1;
     for (int i = 0; i < count; i++)
-    {
-        if (header(lines[i], name, sizeof name))
-        {
-            if (in) return -1;
-            in = strcasecmp(name, section) == 0;
-            if (in) *first = i + 1;
-            continue;
-        }
-        if (!in) continue;
-        *last = i;
-        char *value;
-        char *copy = strdup(lines[i]);
-        int found = key_line(copy, key, &value);
-        free(copy);
-        if (found) return i;
-    }
+        if (value_of(lines[i], key) != NULL) return i;
     return -1;
 }
 
@@ -142,75 +106,35 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     if (buffer == NULL || size <= 0) return 0;
     const char *result = def ? def : "";
     char *file = unix_path(path);
-    int count = 0, first, last;
+    int count = 0;
     char **lines = read_lines(file, &count);
-    char *value = NULL;
-    if (lines != NULL && key != NULL)
-    {
-        int i = find(lines, count, section ? section : "", key, &first, &last);
-        if (i >= 0)
-        {
-            key_line(lines[i], key, &value);
-            value = trim(value);
-            size_t len = strlen(value);
-            /* Windows drops one pair of surrounding quotes. */
-            if (len >= 2 && (value[0] == '"' || value[0] == '\'') && value[len - 1] == value[0])
-            {
-                value[len - 1] = '\0';
-                value++;
-            }
-            result = value;
-        }
-    }
-    else if (lines == NULL)
-    {
-        last_error = 2; /* ERROR_FILE_NOT_FOUND */
-    }
+    if (lines == NULL) last_error = 2; /* ERROR_FILE_NOT_FOUND */
+    int i = find(lines, count, key);
+    if (i >= 0) result = trim(value_of(lines[i], key));
     snprintf(buffer, size, "%s", result);
-    int n = (int)strlen(buffer);
-    if (lines) free_lines(lines, count);
+    free_lines(lines, count);
     free(file);
-    return n;
+    return (int)strlen(buffer);
 }
 
 int WritePrivateProfileString(const char *section, const char *key, const char *value, const char *path)
 {
-    if (section == NULL) section = "";
     char *file = unix_path(path);
-    int count = 0, first, last;
+    int count = 0;
     char **lines = read_lines(file, &count);
-    if (lines == NULL) count = 0;
-    FILE *f = NULL;
-    int i = key ? find(lines, count, section, key, &first, &last) : -1;
-    if (key == NULL || (value == NULL && i < 0))
+    int i = find(lines, count, key);
+    FILE *f = value == NULL && i < 0 ? NULL : fopen(file, "w");
+    int ok = f != NULL || (value == NULL && i < 0);
+    if (!ok) last_error = errno == ENOENT ? 3 : 5; /* path not found, access denied */
+    if (f != NULL)
     {
-        /* Deleting a whole section, or a key that is not there: the file stays as it is. */
-        if (lines) free_lines(lines, count);
-        free(file);
-        return 1;
+        for (int j = 0; j < count; j++)
+            if (j != i) fprintf(f, "%s\n", lines[j]);
+            else if (value != NULL) fprintf(f, "%s=%s\n", key, value);
+        if (i < 0) fprintf(f, "%s=%s\n", key, value);
+        fclose(f);
     }
-    f = fopen(file, "w");
-    if (f == NULL)
-    {
-        last_error = errno == ENOENT ? 3 : 5; /* path not found, access denied */
-        if (lines) free_lines(lines, count);
-        free(file);
-        return 0;
-    }
-    /* A new key goes after the section's last line, or into a new section at the end. */
-    int insert = i >= 0 ? i : (last >= 0 ? last + 1 : (first >= 0 ? first : count));
-    for (int j = 0; j <= count; j++)
-    {
-        if (j == insert && value != NULL)
-        {
-            if (i < 0 && first < 0) fprintf(f, "[%s]\n", section);
-            fprintf(f, "%s=%s\n", key, value);
-        }
-        if (j == count) break;
-        if (j != i) fprintf(f, "%s\n", lines[j]);
-    }
-    fclose(f);
-    if (lines) free_lines(lines, count);
+    free_lines(lines, count);
     free(file);
-    return 1;
+    return ok;
 }

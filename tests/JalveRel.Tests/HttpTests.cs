@@ -104,7 +104,11 @@ namespace JalveRel.Tests
             external.SetException(new WebException("failed", status));
             Assert.Equal(code, external.ErrorCode);
             Assert.Equal("System.Net.WebException", external.ErrorClass);
+        }
 
+        [Fact]
+        public void OtherExternalErrorsHaveNoCode()
+        {
             External other = new External { Url = "http://h/x" };
             other.SetException(new InvalidOperationException("no"));
             Assert.Equal(0, other.ErrorCode);

@@ -172,6 +172,11 @@ namespace JalveRel.Tests
         public void RabbitMQNames(MQ.MessgeType type, string name, string metric)
         {
             Assert.Equal(metric, new MQ(MQ.Library.RabbitMQ, "h:5672", type, name, MQ.OperationType.Consume, "m").MetricName);
+        }
+
+        [Fact]
+        public void LocalAndUnknownHostNames()
+        {
             Assert.Equal("Message MSMQ/localhost:1801%2FQueue%2Fq/Produce", new MQ(MQ.Library.MSMQ, ".", MQ.MessgeType.Queue, "q", MQ.OperationType.Produce, "m").MetricName);
             Assert.Equal("Message RabbitMQ/Unknown:Unknown%2FQueue%2Fq/Produce", new MQ(MQ.Library.RabbitMQ, null, MQ.MessgeType.Queue, "q", MQ.OperationType.Produce, "m").MetricName);
         }

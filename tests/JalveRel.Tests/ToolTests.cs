@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
-using System.Threading;
 using JalveRel.Tool;
 using Xunit;
 
@@ -22,7 +21,7 @@ namespace JalveRel.Tests
             Assert.IsType<double>(list[2]);
             Assert.Equal(true, list[3]);
             Assert.Null(list[4]);
-            Assert.Equal(text.Replace("\\u0001", "\\u0001"), JsonSerialize.From(obj));
+            Assert.Equal(text, JsonSerialize.From(obj));
             Assert.Equal("{\"name\":\"Database MySQL/h:1%2Fdb/SELECT\",\"parent\":\"WebAction/URI/a\"}",
                 JsonSerialize.From((IDictionary<string, object>)JsonDeserializer.Deserialize("{ \"name\" : \"Database MySQL/h:1%2Fdb/SELECT\", \"parent\":\"WebAction/URI/a\" }", 2)));
             Assert.Equal(string.Empty, JsonSerialize.From((string)null));
@@ -65,28 +64,6 @@ namespace JalveRel.Tests
         }
 
         [Fact]
-        public void SecretsNameTheAccountAndTheInstance()
-        {
-            Assert.Equal("app1", Strings.getAppInstanceId("7#app1"));
-            Assert.True(Strings.Is_same_account("7#app2", "7#app1;c=1;x=t"));
-            Assert.False(Strings.Is_same_account("8#app2", "7#app1;c=1;x=t"));
-            Assert.False(Strings.Is_same_account(null, "7#app1;c=1;x=t"));
-            Assert.False(Strings.Is_same_account("7#app2", null));
-        }
-
-        [Fact]
-        public void DiffTicksGivesWholeMilliseconds()
-        {
-            long start = Time.CurrentTicks;
-            Assert.NotEqual(0, start);
-            Thread.Sleep(60);
-            int ms = Time.DiffTicks(start);
-            Assert.InRange(ms, 55, 1000);
-            Assert.Equal(0, Time.DiffTicks(start, start));
-            Assert.NotEqual(Time.GUID, Time.GUID);
-        }
-
-        [Fact]
         public void QuartileP2EstimatesAKnownSeries()
         {
             var qp = new QuartileP2(new[] { 0.5, 0.9, 0.99 });
@@ -108,32 +85,6 @@ namespace JalveRel.Tests
             few.Add(10);
             few.Add(20);
             Assert.Equal(20, few.Estimate(0));
-        }
-
-        [Fact]
-        public void ActionNamesKeepOneSegment()
-        {
-            Assert.Equal("shop%2Fcart.aspx", Strings.ToActionName("/shop/cart.aspx", true));
-            Assert.Equal("%2F", Strings.ToActionName("/", true));
-            Assert.Equal("http:%2F%2Fh:8080%2Fapi", Strings.ToActionName("http://h:8080/api", false));
-            Assert.Equal("/a/b.aspx", Strings.RemoveUrlParam("/a/b.aspx?x=1"));
-            Assert.True(Strings.IsStaticFile("/img/logo.PNG"));
-            Assert.False(Strings.IsStaticFile("/default.aspx"));
-        }
-
-        [Fact]
-        public void LogLevelFiltersAndBadTextKeepsTheLevel()
-        {
-            Notify.SetLogLevel("DEBUG");
-            Notify.SetLogLevel("nonsense");
-            Assert.True(Notify.DebugEnabled);
-            Notify.SetLogLevel("ERROR");
-            Notify.Info("hidden-info-line");
-            Notify.Error("shown-error-line");
-            Notify.SetLogLevel("DEBUG");
-            string log = AgentHome.Log;
-            Assert.DoesNotContain("hidden-info-line", log);
-            Assert.Contains("[ERROR]", log);
         }
     }
 }

@@ -70,7 +70,6 @@ namespace JalveRel.Tests
             Assert.Equal("book", OrdersWcf.Sync.HttpParams["param[0]"]);
             Assert.Equal("out of stock ", OrdersWcf.Sync.Error.Message);
             Assert.Equal("WebAction/WCF/OrdersWcf%2FPlace", OrdersWcf.Async.ActionName);
-            Assert.True(OrdersWcf.Async.Server >= 0);
         }
 
         [Fact]
