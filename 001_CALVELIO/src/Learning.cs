@@ -24,7 +24,7 @@ namespace CALVELIO
         private void btnOk_Click(object sender, EventArgs e)
         {
             DateTime until = DateTime.UtcNow.AddMinutes((int)this.nudMinutes.Value);
-            long epoch = (long)(until - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+            long epoch = (long)(until - JalveRel.Tool.Time.UnixEpoch).TotalSeconds;
             tool.WriteConfig("local.learn.EPOCH", epoch.ToString());
             this.result = string.Format(Language.Learning_Until(), until.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"));
             this.DialogResult = DialogResult.OK;

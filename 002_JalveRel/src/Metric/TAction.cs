@@ -750,11 +750,10 @@ namespace JalveRel.Metric
                     // "t=" is microseconds and "s=" seconds since the Unix epoch; any other form
                     // leaves the start at now, so no queue time is recorded.
                     var now = DateTime.UtcNow;
-                    var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                     if (queueStart.StartsWith("t="))
-                        now = epoch.AddMilliseconds(Convert.ToDouble(queueStart.Substring(2)) / 1000.0);
+                        now = Time.UnixEpoch.AddMilliseconds(Convert.ToDouble(queueStart.Substring(2)) / 1000.0);
                     else if (queueStart.StartsWith("s="))
-                        now = epoch.AddSeconds(Convert.ToDouble(queueStart.Substring(2)));
+                        now = Time.UnixEpoch.AddSeconds(Convert.ToDouble(queueStart.Substring(2)));
 
                     var diff = DateTime.UtcNow - now;
                     var diffmilliseconds = Math.Round(diff.TotalMilliseconds);

@@ -12,7 +12,7 @@ namespace JalveRel.Tool
         /// One tick before the first reading, so CurrentTicks is never 0 (0 means "not set").
         /// </summary>
         private static readonly long Origin = Stopwatch.GetTimestamp() - 1;
-        private static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        public static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         public static long CurrentTicks
         {
