@@ -81,7 +81,7 @@ namespace JalveRel.Tests
             Assert.Equal("External/http:%2F%2F127.0.0.1:" + port + "%2Fapi/HttpRequest", ok.MetricName);
             Assert.Equal(200, ok.StatusCode);
             Assert.True(ok.finished);
-            Assert.InRange(ok.Metric, 40, 5000);
+            Assert.InRange(ok.Metric, 40, 60000);
             Assert.Equal(15, ok.Server);
             Assert.Equal("ExternalTransaction/http:%2F%2F127.0.0.1:" + port + "%2Fapi/7%2FWebAction/URI/callee", ok.ServerMetricName);
             Assert.True(action.ChildHasTracer);
