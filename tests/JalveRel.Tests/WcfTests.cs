@@ -58,14 +58,21 @@ namespace JalveRel.Tests
             probe.Start();
             string address = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/orders";
             probe.Stop();
-            using (ServiceHost host = new ServiceHost(typeof(OrdersWcf), new Uri(address)))
+            // Mono's WCF leaves a completed TransactionScope on the thread that opens it, which
+            // fails later database calls on that thread; a thread of its own keeps it there.
+            string reply = System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
-                host.AddServiceEndpoint(typeof(IOrders), new BasicHttpBinding(), "");
-                host.Open();
-                IOrders client = new ChannelFactory<IOrders>(new BasicHttpBinding(), new EndpointAddress(address)).CreateChannel();
-                Assert.Equal("placed book", client.Place("book"));
-                host.Close();
-            }
+                using (ServiceHost host = new ServiceHost(typeof(OrdersWcf), new Uri(address)))
+                {
+                    host.AddServiceEndpoint(typeof(IOrders), new BasicHttpBinding(), "");
+                    host.Open();
+                    IOrders client = new ChannelFactory<IOrders>(new BasicHttpBinding(), new EndpointAddress(address)).CreateChannel();
+                    string placed = client.Place("book");
+                    host.Close();
+                    return placed;
+                }
+            }, System.Threading.Tasks.TaskCreationOptions.LongRunning).Result;
+            Assert.Equal("placed book", reply);
             Assert.Equal("WebAction/WCF/OrdersWcf%2FPlace", OrdersWcf.Sync.ActionName);
             Assert.Equal("book", OrdersWcf.Sync.HttpParams["param[0]"]);
             Assert.Equal("out of stock ", OrdersWcf.Sync.Error.Message);

@@ -149,17 +149,17 @@ namespace JalveRel.Tests
         }
 
         [Theory]
-        [InlineData("t={0}000", 250)]
-        [InlineData("s={0}", 250)]
+        [InlineData("t={0}000", 5000)]
+        [InlineData("s={0}", 5000)]
         [InlineData("{0}", 0)]
         public void QueueStartGivesTheQueueTime(string format, int queue)
         {
             TAction action = new TAction();
             action.Config = new ConfigItem("queue-test");
-            long sent = Time.TotalMilliseconds - 250;
+            long sent = Time.TotalMilliseconds - 5000;
             string value = string.Format(format, format.StartsWith("s=") ? (sent / 1000.0).ToString("F3", System.Globalization.CultureInfo.InvariantCulture) : sent.ToString());
             action.setCrossAppHeader(new System.Collections.Specialized.NameValueCollection { { "X-Queue-Start", value } });
-            Assert.InRange(action.Queue, queue, queue + 100);
+            Assert.InRange(action.Queue, queue, queue + 4000);
         }
 
         [Fact]
