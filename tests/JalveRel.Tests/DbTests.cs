@@ -121,13 +121,15 @@ namespace JalveRel.Tests
         [Fact]
         public void SqlServerExplainInlinesParameters()
         {
-            SqlCommand command = new SqlCommand("SELECT * FROM t WHERE a=@a AND ab=@ab AND d=@d");
+            SqlCommand command = new SqlCommand("SELECT * FROM t WHERE a=@a AND ab=@ab AND d=@d AND n=@n");
             command.Parameters.AddWithValue("@a", "it's");
             command.Parameters.AddWithValue("@ab", 5);
             command.Parameters.AddWithValue("@d", new DateTime(2026, 1, 2));
+            command.Parameters.AddWithValue("@n", DBNull.Value);
             typeof(ExplainBase).Assembly.GetType("JalveRel.DB.ExplainSQLServer").GetMethod("FixParameterizedSql", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { command });
             Assert.Equal(0, command.Parameters.Count);
             Assert.StartsWith("SELECT * FROM t WHERE a='it''s' AND ab=5 AND d='", command.CommandText);
+            Assert.EndsWith("' AND n=NULL", command.CommandText);
         }
     }
 }

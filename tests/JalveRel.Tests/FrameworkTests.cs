@@ -51,15 +51,15 @@ namespace JalveRel.Tests
             api.ActionDescriptor = new ReflectedHttpActionDescriptor(api.ControllerContext.ControllerDescriptor, typeof(OrdersService).GetMethod("Get"));
             api.ActionArguments["id"] = 7;
             WebAPI.Enter("System.Web.Http.Filters.ActionFilterAttribute::OnActionExecuting", "", new object[] { null, api });
-            Assert.Equal("WebAction/WebAPI/Get%2FOrders", action.ActionName);
+            Assert.Equal("WebAction/WebAPI/Orders%2FGet", action.ActionName);
             Assert.Equal("7", action.HttpParams["id"]);
             // A framework name is not replaced by another framework or by a page name.
             ScriptHandler.Enter("System.Web.Script.Services.ScriptHandlerFactory+HandlerWrapper::ProcessRequest", "", new object[] { new Wrapper() });
             ((Code)ASP.Enter("System.Web.UI.Page::ProcessRequest", "", new object[] { new System.Web.UI.Page() })).Leave((object)null);
-            Assert.Equal("WebAction/WebAPI/Get%2FOrders", action.ActionName);
+            Assert.Equal("WebAction/WebAPI/Orders%2FGet", action.ActionName);
             // A route does not replace a framework name; the public API names regardless.
             ServiceStack.Enter("ServiceStack.Host.RestHandler::ProcessRequest", "", new object[] { new RestRequest() });
-            Assert.Equal("WebAction/WebAPI/Get%2FOrders", action.ActionName);
+            Assert.Equal("WebAction/WebAPI/Orders%2FGet", action.ActionName);
             TAction.ClearContextAction(null);
             // The public API renames the request's transaction whatever its level.
             System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.HttpRequest("", "http://h/a.aspx", ""), new System.Web.HttpResponse(TextWriter.Null));

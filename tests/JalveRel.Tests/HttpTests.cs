@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
@@ -113,6 +114,13 @@ namespace JalveRel.Tests
             other.SetException(new InvalidOperationException("no"));
             Assert.Equal(0, other.ErrorCode);
             Assert.Equal("no", other.ErrorMessage);
+
+            // A web failure whose response is not HTTP, such as a file's, keeps its type name.
+            TAction action = Transaction("file-call");
+            WebResponse file = WebRequest.Create(new Uri(typeof(HttpTests).Assembly.Location)).GetResponse();
+            action.SetHttpRequest("file:///x", Time.CurrentTicks, new WebException("failed", null, WebExceptionStatus.UnknownError, file));
+            Assert.Equal("External System.Net.WebException", action.ExternalList[0].Exception.ClassName);
+            TAction.ClearContextAction(null);
         }
 
         [Fact]
@@ -134,10 +142,15 @@ namespace JalveRel.Tests
             Assert.Null(TAction.getParentJalverelId(new NameValueCollection { { "User-Agent", "X-Jalverel-Id/1#5" } }));
 
             TAction callee = TAction.CreateContextAction(null, new Application("callee-test") { Config = new ConfigItem("callee-test") { jalverel_id_secret = "1#6" } });
-            callee.setCrossAppHeader(new NameValueCollection { { "X-Jalverel-Id", "1#5;c=1;x=tx9;r=3;f=1" } });
+            callee.setCrossAppHeader(new NameValueCollection { { "X-Jalverel-Id", "1#5;c=1;x=tx9;r=3;f=1;e=\"e1\"" } });
             Assert.Equal("tx9", callee.TransactionId);
             Assert.True(callee.ForceTrace);
             Assert.Contains("\"r\":3", callee.getTransactionData());
+            // Header text and parameter names are escaped in the trace's JSON.
+            callee.AddHttpParam("get", "a\"b", "1");
+            var trace = (System.Collections.IList)JsonDeserializer.Deserialize(JalveRel.IO.Data.DataHelper.GetActionTraceData(callee), 10);
+            Assert.Equal("1", ((IDictionary<string, object>)trace[1])["a\"b"]);
+            Assert.Equal("\"e1\"", ((IDictionary<string, object>)((IDictionary<string, object>)trace[2])["entryTrace"])["externalId"]);
             TAction stranger = TAction.CreateContextAction(null, new Application("stranger-test") { Config = new ConfigItem("stranger-test") { jalverel_id_secret = "2#6" } });
             stranger.setCrossAppHeader(new NameValueCollection { { "X-Jalverel-Id", "1#5;c=1;x=tx9" } });
             Assert.Null(stranger.TransactionParent);

@@ -81,12 +81,15 @@ namespace JalveRel.Tests
             host.Get("Default.aspx", "");
             host.EnableAgent();
             Assert.Contains("Hello from the example site, bob.", host.Get("Default.aspx", "name=bob"));
-            host.Get("Error.aspx", "");
+            host.Get("Error.aspx", "a%22b=1");
             string upload = host.Upload();
             Assert.Contains("[{\"name\":\"WebAction/URI/Default.aspx\"},[1,", upload);
             Assert.Contains("{\"name\":\"Apdex/URI/Error.aspx\"},[0,0,1,", upload);
             Assert.Contains("{\"name\":\"Errors/Type:System.InvalidOperationException/WebAction/URI/Error.aspx\"},[1]", upload);
             Assert.Contains("the example page failed on purpose", upload);
+            // The parameter name is escaped like its value inside the error's params.
+            Assert.Contains("\\\"requestParams\\\":{\\\"a\\\\\\\"b\\\":\\\"1\\\"}", upload);
+            Assert.IsAssignableFrom<IHttpModule>(new HttpModule());
         }
 
         [Fact]
@@ -123,6 +126,9 @@ namespace JalveRel.Tests
             string[] uploads = File.ReadAllLines(Path.Combine(data, "record.txt")).Where(l => l.Contains("upload perfMetrics")).ToArray();
             Assert.Equal(3, uploads.Length);
             Assert.Contains("\"actions\":[[{\"name\":\"WebAction/URI/a\"},[1,", uploads[0]);
+            // Physical memory is the working set of this process, not that plus its private bytes.
+            long physical = long.Parse(System.Text.RegularExpressions.Regex.Match(uploads[0], "PhysicalUsed\"},\\[1,(\\d+),").Groups[1].Value);
+            Assert.InRange(physical, 1, System.Diagnostics.Process.GetCurrentProcess().WorkingSet64 * 3 / 2 / 1048576);
             Assert.Contains("\"actions\":[[1,[1,", uploads[1]);
             Assert.Contains("\"actions\":[[1,[2,", uploads[2]);
             collector.Stop();

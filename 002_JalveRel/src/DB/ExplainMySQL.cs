@@ -18,7 +18,9 @@ namespace JalveRel.DB
                 return;
             }
 
-            if (matchIndex == 0)
+            // EXPLAIN goes before the operation only when nothing but blanks precede it; a
+            // statement such as "WITH c AS (SELECT ...) SELECT ..." is explained whole.
+            if (matchIndex == 0 || !String.IsNullOrWhiteSpace(sql.Statement.Substring(0, matchIndex)))
             {
                 command.CommandText = "EXPLAIN " + sql.Statement;
             }

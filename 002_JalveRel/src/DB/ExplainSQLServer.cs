@@ -60,7 +60,11 @@ namespace JalveRel.DB
                 var type = p.DbType;
 
                 var value = p.Value;
-                if (quotableTypes.Contains(type.ToString()) || value is string)
+                if (value == null || value is DBNull)
+                {
+                    value = "NULL";
+                }
+                else if (quotableTypes.Contains(type.ToString()) || value is string)
                 {
                     value = Strings.QuoteString(value.ToString());
                 }
@@ -92,8 +96,17 @@ namespace JalveRel.DB
         public ExplainSQLServer(IDbCommand idb)
             : base(idb) 
         {
-            FixParameterizedSql(command);
-            SetShowPlan(true);
+            try
+            {
+                FixParameterizedSql(command);
+                SetShowPlan(true);
+            }
+            catch
+            {
+                // No instance is made to be disposed, so the cloned connection is closed here.
+                connection.Dispose();
+                throw;
+            }
         }
 
         private void SetShowPlan(bool on)

@@ -298,8 +298,7 @@ namespace JalveRel.IO
             // Needs buildEnv to have run, since a null Environments would throw here.
             StringBuilder result = new StringBuilder(Environments.Length+1024);
             result.Append("{\"host\":\"").Append(JsonSerialize.From(Strings.HostName()));
-            // app_name goes in unescaped, unlike the host name.
-            result.Append("\", \"appName\":[\"").Append(app_name);
+            result.Append("\", \"appName\":[\"").Append(JsonSerialize.From(app_name));
             result.Append("\"],\"language\":\"ASP.NET\",\"agentVersion\":\"").Append("3.7.0");
             result.Append("\",\"config\":{},\"env\":{").Append(Environments);
             result.Append("}}");
@@ -346,19 +345,21 @@ namespace JalveRel.IO
             if (data.TryGetValue("actionApdex", out obj))
             {
                 IDictionary<string, object> p = obj as IDictionary<string, object>;
-                // Replaces the whole map; entries whose value is not an integer are dropped one by
-                // one without failing the rest.
-                Apdexs.Clear();
+                // Replaces the whole map, filled aside and then swapped in so lookups meanwhile see
+                // the old one; entries whose value is not an integer are dropped one by one without
+                // failing the rest.
+                ConcurrentDictionary<string, int> apdexs = new ConcurrentDictionary<string, int>();
                 foreach (KeyValuePair<string, object> k in p)
                 {
                     try
                     {
-                        Apdexs.TryAdd(k.Key, int.Parse(k.Value.ToString()));
+                        apdexs.TryAdd(k.Key, int.Parse(k.Value.ToString()));
                     }
                     catch
                     {
                     }
                 }
+                Apdexs = apdexs;
 
             }
 

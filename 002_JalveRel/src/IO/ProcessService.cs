@@ -21,6 +21,10 @@ namespace JalveRel.IO
         PerformanceData Data = new PerformanceData();
         PerformanceData merge = null;
         /// <summary>
+        /// Held while the worker writes to Data and while HarvestData swaps it out.
+        /// </summary>
+        readonly object dataLock = new object();
+        /// <summary>
         /// Auto-reset: each Set wakes one WaitOne; several Sets before the wait collapse into one
         /// wake, which is why the loop drains the whole queue each time.
         /// </summary>
@@ -115,7 +119,10 @@ namespace JalveRel.IO
 
                                 // One bad action is logged and skipped so the worker keeps
                                 // running.
-                                Data.SetAction(action);
+                                lock (dataLock)
+                                {
+                                    Data.SetAction(action);
+                                }
 
                                 if (Notify.DebugEnabled)
                                     Notify.Debug(string.Format("ProcessAction:{0} {1} ok", action.GetHashCode(), action.ActionName));
@@ -149,7 +156,10 @@ namespace JalveRel.IO
                         try
                         {
                             Notify.Info("merge data");
-                            Data.Merge(merge);
+                            lock (dataLock)
+                            {
+                                Data.Merge(merge);
+                            }
                         }
                         catch (Exception e)
                         {
@@ -180,8 +190,12 @@ namespace JalveRel.IO
         /// </summary>
         public PerformanceData HarvestData()
         {
-            PerformanceData result = Data;
-            Data = new PerformanceData();
+            PerformanceData result;
+            lock (dataLock)
+            {
+                result = Data;
+                Data = new PerformanceData();
+            }
 
             result.Finish(application.Config);
             application.Config.ResetData();

@@ -86,6 +86,7 @@ namespace JalveRel.IO
                 return false;
             }
             _profiling = true;
+            _shouldStop = false;
             _commandId = commandId;
             _profileRequest = request;
             _profileSession = session;
@@ -119,7 +120,6 @@ namespace JalveRel.IO
         private void DoWork()
         {
             _profiling = true;
-            _shouldStop = false;
             Notify.Info(string.Format("Profile thread start, duration {0} s", _profileDuration));
             try
             {

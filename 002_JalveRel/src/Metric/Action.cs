@@ -465,9 +465,10 @@ namespace JalveRel.Metric
             }
 
             external.Metric = JalveRel.Tool.Time.DiffTicks(start, external.EndTicks);
-            // A status of 0 means the body is still being read. The call stays unfinished and is
-            // not added to sumExternal until SetHttpResponse matches it by response hash.
-            external.finished = (statusCode == 0); //statusCode == 0 Continue to read stream
+            // A status of 0 marks the call finished at once, and its time is added to sumExternal
+            // now; any other status waits for SetHttpResponse to match it by response hash.
+            external.finished = (statusCode == 0);
+            if (external.finished) sumExternal += external.Metric;
             ExternalList.Add(external);
 
             FunctionEnter(external);

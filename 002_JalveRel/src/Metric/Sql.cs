@@ -455,7 +455,7 @@ namespace JalveRel.Metric
             if (exception is WebException)
             {
                 WebException webException = exception as WebException;
-                if (webException.Response != null)
+                if (webException.Response is HttpWebResponse)
                 {
                     HttpWebResponse response = webException.Response as HttpWebResponse;
                     // An HTTP response status replaces the type name, for example "500 Internal

@@ -417,12 +417,14 @@ namespace JalveRel.Metric
             {
                 this.ChildHasTracer = true;
             }
-            // A status code of 0 marks the call finished at once. Otherwise sumExternal is only
-            // added later, in SetHttpResponse or SetHttpStream.
+            // A status code of 0 marks the call finished at once, and its time is added to
+            // sumExternal now. Otherwise sumExternal is only added later, in SetHttpResponse or
+            // SetHttpStream.
             external.Metric = Time.DiffTicks(start, external.EndTicks);
             // The callee's data is read after Metric, which bounds the queue time it may add.
             external.TransactionData = txData;
             external.finished = statusCode == 0;
+            if (external.finished) this.sumExternal += external.Metric;
             ExternalList.Add(external);
             FunctionEnter(external);
             FunctionLeave(external);

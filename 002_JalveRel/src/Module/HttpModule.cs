@@ -13,7 +13,7 @@ namespace JalveRel.Module
     /// Hooks the agent into the ASP.NET pipeline. One request's TAction is created at BeginRequest,
     /// read by the later events and cleared at EndRequest.
     /// </summary>
-    public class HttpModule : IDisposable
+    public class HttpModule : IHttpModule
     {
         /// <summary>
         /// 站点对应的聚合应用

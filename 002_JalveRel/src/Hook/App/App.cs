@@ -137,13 +137,12 @@ namespace JalveRel.Hook.App
                     var app = IO.Agent.Instance.GetApplication(Tool.Strings.GetAppName());
                     if (app.Config.agent_enabled)
                     {
-                        var action = Metric.TAction.CreateContextAction(app);
                         // Reaches jec.JobDetail.JobType through reflection; if any link is missing
-                        // no name is set and null is returned, so the created transaction is not
-                        // finished by this hook.
+                        // no transaction is made and null is returned.
                         var jobDetail = Tool.Reflection.GetProperty(Tool.Reflection.GetProperty(Tool.Reflection.GetField(args[0], "jec"), "JobDetail"), "JobType");
                         if (jobDetail != null)
                         {
+                            var action = Metric.TAction.CreateContextAction(app);
                             action.ActionName = string.Format("Quartz/{0}", jobDetail.ToString());
                             action.NamingLevel = Metric.TAction.NameLevel.Frozen;
                             return new Quartz();

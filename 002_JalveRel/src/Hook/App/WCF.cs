@@ -8,8 +8,8 @@ using System.Web;
 namespace JalveRel.Hook.App
 {
     /// <summary>
-    /// Ends a self-hosted asynchronous WCF transaction at reply time and hands trace data back in a
-    /// response header.
+    /// Ends the asynchronous WCF transaction that WcfAsync made at reply time and hands trace data
+    /// back in a response header.
     /// </summary>
     public class WcfReply
     {
@@ -17,8 +17,11 @@ namespace JalveRel.Hook.App
         {
             try
             {
-                //WCF when hosted in IIS, the request handler still is System.Web.HttpApplication
-                if (OperationContext.Current.RequestContext.GetType().ToString() == "System.ServiceModel.Activation.HostedHttpContext")
+                //WCF when hosted in IIS, the request handler still is System.Web.HttpApplication,
+                //which ends the request's transaction; one WcfAsync made for lack of it ends here
+                var requestContext = OperationContext.Current.RequestContext;
+                var httpApp = Tool.Reflection.GetProperty(Tool.Reflection.GetField(requestContext, "result"), "Application") as HttpApplication;
+                if (requestContext.GetType().ToString() == "System.ServiceModel.Activation.HostedHttpContext" && httpApp != null && Metric.TAction.GetContextAction(httpApp.Context) != null)
                     return null;
 
                 // A null HttpContext selects the thread-bound transaction set by WcfAsync, not one
@@ -223,8 +226,8 @@ namespace JalveRel.Hook.App
     }
 
     /// <summary>
-    /// Times a synchronous WCF operation and, when not hosted in IIS, ends the whole transaction on
-    /// leave; the instance carries the state between Enter and Leave.
+    /// Times a synchronous WCF operation and, when it made the transaction itself, ends the whole
+    /// transaction on leave; the instance carries the state between Enter and Leave.
     /// </summary>
     public class WcfSync
     {
@@ -283,6 +286,8 @@ namespace JalveRel.Hook.App
                             }
                             if (mTAction == null)
                             {
+                                // A transaction made here is this hook's own, so Leave ends it.
+                                hostedIIS = false;
                                 mTAction = Metric.TAction.CreateContextAction((HttpContext)null, app);
                                 System.Net.WebHeaderCollection request = null;
                                 // Only these two context types expose the raw headers; for any

@@ -29,9 +29,7 @@ namespace JalveRel.Hook.Naming
                         if (action.NamingLevel < TAction.NameLevel.ByFrame){
                             string actionName = Tool.Reflection.GetProperty(Tool.Reflection.GetProperty(requestContext, "ActionDescriptor"), "ActionName") as string;
                             string controllerName = Tool.Reflection.GetProperty(Tool.Reflection.GetProperty(Tool.Reflection.GetProperty(requestContext, "ControllerContext"), "ControllerDescriptor"), "ControllerName") as string;
-                            // The format puts the action before the controller, the reverse of the
-                            // MVC hook.
-                            action.ActionName = String.Format("WebAPI/{0}%2F{1}", actionName, controllerName);
+                            action.ActionName = String.Format("WebAPI/{0}%2F{1}", controllerName, actionName);
                             action.NamingLevel = TAction.NameLevel.ByFrame;
                         }
                         

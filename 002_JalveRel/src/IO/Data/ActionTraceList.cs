@@ -47,6 +47,8 @@ namespace JalveRel.IO.Data
         public void Force(TAction action)
         {
             ActionTraceItem item = new ActionTraceItem(action);
+            item.ERROR_COUNT = (action.Error == null) ? 0 : 1;
+            item.EXCEPTION_COUNT = action.ExceptionCount;
             TraceList.Add(item);
         }
 

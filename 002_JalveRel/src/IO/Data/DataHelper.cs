@@ -655,7 +655,7 @@ namespace JalveRel.IO.Data
                 {
                     f = true;
                 }
-                sb.Append('"').Append(key).Append("\":\"");
+                sb.Append('"').Append(JsonSerialize.From(key)).Append("\":\"");
                 String d = action.HttpParams[key].ToString();
                 // Parameter values longer than 130 characters are cut to 128 plus "...", so a
                 // 200-character value becomes 131 characters.
@@ -701,7 +701,7 @@ namespace JalveRel.IO.Data
                 {
                     f = true;
                 }
-                sb.Append('"').Append(key).Append("\":\"");
+                sb.Append('"').Append(JsonSerialize.From(key)).Append("\":\"");
                 String c = action.HttpParams[key].ToString();
                 if (c.Length > 130)
                 {
@@ -742,9 +742,9 @@ namespace JalveRel.IO.Data
                         sb.Append(',');
                     }
 
-                    sb.Append("\"entryTrace\":{\"applicationId\":\"").Append(Strings.getAppInstanceId(action.TransactionParent.Substring(0, action.TransactionParent.IndexOf(';'))))
+                    sb.Append("\"entryTrace\":{\"applicationId\":\"").Append(JsonSerialize.From(Strings.getAppInstanceId(action.TransactionParent.Substring(0, action.TransactionParent.IndexOf(';')))))
                         .Append("\",\"transactionId\":\"").Append(action.TransactionId)
-                        .Append("\",\"externalId\":\"").Append(e)
+                        .Append("\",\"externalId\":\"").Append(JsonSerialize.From(e))
                         .Append("\",\"time\":{\"duration\":").Append(action.Server)
                         .Append(",\"qu\":").Append(action.Queue);
 

@@ -97,7 +97,7 @@ namespace JalveRel.IO.Data
                     GeneralUpdate(DataHelper.GeneralName("CPU/NULL/UserUtilization"), cpu);
 
                     //Memory
-                    int mem = (int)((p.PrivateMemorySize64 + p.WorkingSet64) / 1048576);
+                    int mem = (int)(p.WorkingSet64 / 1048576);
                     GeneralUpdate(DataHelper.GeneralName("Memory/NULL/PhysicalUsed"), mem);
 
                     Notify.Info(String.Format("CPU: {0}%, MEM: {1}MB", cpu, mem));
