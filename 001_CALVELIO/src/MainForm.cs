@@ -112,8 +112,8 @@ namespace CALVELIO
             tool.WriteConfig("nbs.audit_mode", this.cbAudit.Checked.ToString());
             tool.WriteConfig("nbs.ssl", this.cbSSL.Checked.ToString());
             tool.WriteConfig("local.process", this.tbProcess.Text.Trim());
-            // Passing false writes the JSON file with monitoring off; StartProfiler later writes
-            // it again with true once the environment is set.
+            // Passing false writes the JSON file without log entries; StartProfiler later writes
+            // it again with them once the environment is set.
             tool.WriteJson(false);
         }
 

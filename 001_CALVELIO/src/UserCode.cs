@@ -278,9 +278,10 @@ namespace CALVELIO
         /// <param name="file"></param>
         private void InitTree(TreeView treeView, string file)
         {
-            // Retries once a second while tryCount is below 61, then shows the error. tryCount
-            // counts calls on the whole form and is never reset. Lines added before a failure are
-            // matched again on retry, so they are not duplicated.
+            // A failed read is retried once a second while tryCount is below 61; that or any other
+            // error then shows the message. tryCount counts calls on the whole form and is never
+            // reset. Lines added before a failure are matched again on retry, so they are not
+            // duplicated.
             try
             {
                 tryCount+=1;
@@ -294,7 +295,7 @@ namespace CALVELIO
             }
             catch (Exception e)
             {
-                if (tryCount < 61)
+                if (tryCount < 61 && e is IOException)
                 {
                     Thread.Sleep(1000);
                     InitTree(treeView, file);
@@ -436,7 +437,7 @@ namespace CALVELIO
                 }
             }
             InitCheckState((TreeView)sender);
-            // Mirrors the new icon onto the same line in every other tree.
+            // Mirrors the new state and icon onto the same line in every other tree.
             LinkageCheckState((TreeView)sender, e.Node.ToolTipText, e.Node.ImageIndex);
         }
 
@@ -454,6 +455,7 @@ namespace CALVELIO
                         TreeNode tn = GetSameNode(node, key);
                         if (tn != null)
                         {
+                            tn.Checked = checkState == _IMAGE_CHECK;
                             tn.ImageIndex = checkState;
                             tn.SelectedImageIndex = checkState;
                             // Recomputes the class and assembly icons in the tree just changed.
@@ -604,6 +606,7 @@ namespace CALVELIO
             TreeNodeStructer treeNodeStructer = new TreeNodeStructer(line);
             TreeNode assemblyNode = treeView.Nodes.Find(treeNodeStructer.Assembly, false)[0];
             TreeNode methodNode = assemblyNode.Nodes.Find(treeNodeStructer.Cls, false)[0].Nodes.Find(treeNodeStructer.Method, false)[0];
+            methodNode.Checked = true;
             methodNode.ImageIndex = methodNode.SelectedImageIndex = _IMAGE_CHECK;
             // Only this assembly's subtree is recomputed.
             SetNodesCheckState(assemblyNode);
@@ -657,15 +660,23 @@ namespace CALVELIO
             pnCustomInput.Visible = !pnCustomInput.Visible;
         }
 
+        /// <summary>
+        /// One tooltip for the input box, shown on every hover and released with the form.
+        /// </summary>
+        private ToolTip tbCodeToolTip = new ToolTip();
+
         private void tbCode_MouseHover(object sender, EventArgs e)
         {
-            ToolTip st = new ToolTip();
-            st.Show(Language.UserCode_Note(), this.tbCode);
+            tbCodeToolTip.Show(Language.UserCode_Note(), this.tbCode);
 
         }
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                tbCodeToolTip.Dispose();
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();

@@ -86,6 +86,7 @@ namespace CALVELIO
         {
             UserService service = new UserService();
             service.ShowDialog();
+            service.Dispose();
             // An empty result means the add dialog returned no name. An exact, case-sensitive
             // duplicate is ignored.
             if (!String.IsNullOrEmpty(service.result))

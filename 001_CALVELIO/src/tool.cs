@@ -41,7 +41,7 @@ namespace CALVELIO
 
         public static bool Is64BitOS()
         {
-            return IntPtr.Size == 8;
+            return Environment.Is64BitOperatingSystem;
         }
 
         public static void StopCALVELIO()
@@ -111,6 +111,7 @@ namespace CALVELIO
             }
             catch (Exception ex)
             {               
+                tool.Log("InstallGAC: " + ex.ToString());
             }
             try
             {
@@ -118,6 +119,7 @@ namespace CALVELIO
             }
             catch (Exception ex)
             {
+                tool.Log("InstallGAC: " + ex.ToString());
             }
         }
 
@@ -499,10 +501,12 @@ namespace CALVELIO
         {
             try
             {
-                RegistryKey keyServices = GetServiceKey(serviceName);
-                if (keyServices != null)
+                using (RegistryKey keyServices = GetServiceKey(serviceName))
                 {
-                    keyServices.SetValue("Environment", environment);
+                    if (keyServices != null)
+                    {
+                        keyServices.SetValue("Environment", environment);
+                    }
                 }
             }
             catch (Exception ex)
@@ -514,10 +518,12 @@ namespace CALVELIO
         {
             try
             {
-                RegistryKey keyServices = GetServiceKey(serviceName);
-                if (keyServices != null)
+                using (RegistryKey keyServices = GetServiceKey(serviceName))
                 {
-                    keyServices.DeleteValue("Environment");
+                    if (keyServices != null)
+                    {
+                        keyServices.DeleteValue("Environment");
+                    }
                 }
             }
             catch (Exception ex)
