@@ -455,9 +455,9 @@ namespace JalveRel.Metric
             if (exception is WebException)
             {
                 WebException webException = exception as WebException;
-                if (webException.Response is HttpWebResponse)
+                HttpWebResponse response = webException.Response as HttpWebResponse;
+                if (response != null)
                 {
-                    HttpWebResponse response = webException.Response as HttpWebResponse;
                     // An HTTP response status replaces the type name, for example "500 Internal
                     // Server Error".
                     name = (int)response.StatusCode + " " + response.StatusDescription;

@@ -20,9 +20,12 @@ namespace JalveRel.Hook.App
                 //WCF when hosted in IIS, the request handler still is System.Web.HttpApplication,
                 //which ends the request's transaction; one WcfAsync made for lack of it ends here
                 var requestContext = OperationContext.Current.RequestContext;
-                var httpApp = Tool.Reflection.GetProperty(Tool.Reflection.GetField(requestContext, "result"), "Application") as HttpApplication;
-                if (requestContext.GetType().ToString() == "System.ServiceModel.Activation.HostedHttpContext" && httpApp != null && Metric.TAction.GetContextAction(httpApp.Context) != null)
-                    return null;
+                if (requestContext.GetType().ToString() == "System.ServiceModel.Activation.HostedHttpContext")
+                {
+                    var httpApp = Tool.Reflection.GetProperty(Tool.Reflection.GetField(requestContext, "result"), "Application") as HttpApplication;
+                    if (httpApp != null && Metric.TAction.GetContextAction(httpApp.Context) != null)
+                        return null;
+                }
 
                 // A null HttpContext selects the thread-bound transaction set by WcfAsync, not one
                 // tied to an ASP.NET request.
