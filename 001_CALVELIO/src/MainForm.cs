@@ -13,7 +13,7 @@ namespace CALVELIO
 {
     public class MainForm : Form
     {
-        bool unintallMode = false;
+        bool uninstallMode = false;
         int privateCount;
 
         private System.ComponentModel.IContainer components = null;
@@ -58,7 +58,7 @@ namespace CALVELIO
 
         public MainForm(string arg)
         {
-            unintallMode = true;
+            uninstallMode = true;
             InitializeComponent();
             this.InitButtonLearn();
             this.readConfig();
@@ -103,7 +103,7 @@ namespace CALVELIO
         /// needlog is never read, so every caller writes the same full set of keys and the JSON
         /// file without any log entry.
         /// </summary>
-        void btApply_Click(bool needlog)
+        void SaveSettings(bool needlog)
         {
             tool.WriteConfig("nbs.license", this.tbLicense.Text.Trim());
             tool.WriteConfig("nbs.agent_log_level", this.cbAgentLogLevel.Text.Trim());
@@ -162,7 +162,7 @@ namespace CALVELIO
             }
             // Settings are saved first so the JSON written below holds the values currently on
             // screen.
-            btApply_Click(/*needlog*/true);
+            SaveSettings(/*needlog*/true);
             Log(Language.MainForm_Start());
             string epoch = tool.ReadConfig("local.learn.EPOCH");
             // A pending hot-code learning run is cancelled on start by setting its epoch back to
@@ -184,7 +184,7 @@ namespace CALVELIO
         {
             // In uninstall mode the window cannot be closed while the profiler is still enabled,
             // which forces the user to stop monitoring first.
-            if(unintallMode)
+            if(uninstallMode)
             {
                 if (tool.profilerEnabled())
                 {
@@ -201,7 +201,7 @@ namespace CALVELIO
             tool.ResetService();
             // In uninstall mode stopping is the last step, so the form closes at once instead of
             // refreshing.
-            if (unintallMode)
+            if (uninstallMode)
             {
                 this.Close();
                 return;
@@ -213,12 +213,12 @@ namespace CALVELIO
         {
             // Settings are saved whenever the config tab or the whole window loses focus, so there
             // is no separate apply button.
-            this.btApply_Click(/*needlog*/false);
+            this.SaveSettings(/*needlog*/false);
         }
 
         private void MainForm_Deactivate(object sender, EventArgs e)
         {
-            this.btApply_Click(/*needlog*/false);
+            this.SaveSettings(/*needlog*/false);
         }
 
         private void MainForm_Activated(object sender, EventArgs e)
@@ -429,7 +429,7 @@ namespace CALVELIO
             this.InitButtonLearn();
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void buttonLearn_Click(object sender, EventArgs e)
         {
             Learning l = new Learning();
             l.ShowDialog();
@@ -607,7 +607,7 @@ namespace CALVELIO
             this.buttonLearn.TabIndex = 28;
             this.buttonLearn.Text = "采集热点代码";
             this.buttonLearn.UseVisualStyleBackColor = true;
-            this.buttonLearn.Click += new System.EventHandler(this.button1_Click);
+            this.buttonLearn.Click += new System.EventHandler(this.buttonLearn_Click);
             // 
             // label2
             // 

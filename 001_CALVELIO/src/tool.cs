@@ -172,10 +172,10 @@ namespace CALVELIO
                     tool.Log("User Code Count: " + filelist.Count);
                 foreach (String t in filelist)
                 {
-                    String[] i = t.Split('/');
-                    if (i.Length == 2)
+                    String[] parts = t.Split('/');
+                    if (parts.Length == 2)
                     {
-                        string key = i[0], value = i[1];
+                        string key = parts[0], value = parts[1];
                         if (dics.ContainsKey(key))
                         {
                             List<string> val;
@@ -471,16 +471,14 @@ namespace CALVELIO
 
         public static void AddDirectorySecurity(string FileName, string Account)
         {
-            FileSystemRights Rights = (FileSystemRights)0;
-            Rights = FileSystemRights.FullControl;
+            FileSystemRights Rights = FileSystemRights.FullControl;
             //设置权限
 
             bool IsModified;
             DirectoryInfo dInfo = new DirectoryInfo(FileName);
             //Inheritance 作用域
-            InheritanceFlags _With = InheritanceFlags.None;
-            _With = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-            FileSystemAccessRule AccessRule = new FileSystemAccessRule(Account, Rights, _With, PropagationFlags.None, AccessControlType.Allow);
+            InheritanceFlags inheritance = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
+            FileSystemAccessRule AccessRule = new FileSystemAccessRule(Account, Rights, inheritance, PropagationFlags.None, AccessControlType.Allow);
             try
             {
                 DirectorySecurity dSecurity = dInfo.GetAccessControl();
@@ -649,15 +647,15 @@ namespace CALVELIO
 
         public static string[] CreateProfilerEnvironment()
         {
-            string netustcoreHome = Environment.GetEnvironmentVariable("JALVEREL_NETCORE_HOME");
-            if (string.IsNullOrEmpty(netustcoreHome))
+            string netcoreHome = Environment.GetEnvironmentVariable("JALVEREL_NETCORE_HOME");
+            if (string.IsNullOrEmpty(netcoreHome))
             {
                 return new string[] { "Cor_Enable_Profiling=0x1"};
             }
             else
             {
                 return new string[]{"Cor_Enable_Profiling=0x1", "CORECLR_ENABLE_PROFILING=0x1", 
-                    "CORECLR_PROFILER={8BEB2128-D285-4E1D-91B6-11ACD43EC0EE}", "CORECLR_PROFILER_PATH=" + netustcoreHome + "\\" + (tool.Is64BitOS()?"x64":"x86") + "\\jalverel_profiler.dll"};
+                    "CORECLR_PROFILER={8BEB2128-D285-4E1D-91B6-11ACD43EC0EE}", "CORECLR_PROFILER_PATH=" + netcoreHome + "\\" + (tool.Is64BitOS()?"x64":"x86") + "\\jalverel_profiler.dll"};
             }
         }
 
@@ -798,11 +796,11 @@ namespace CALVELIO
         public static void LogEvents(int days)
         {
             string fileName = "wevtutil.exe";
-            string ags = "epl Application \"" + GetHomePath() + "\\log\\application-" + DateTime.Now.ToString("yyyy-MM-dd") + ".evtx\" /ow:true /q:\" *[System[(Level < 5) and TimeCreated[timediff(@SystemTime) <= " + days * 24 * 60 * 60 * 1000 + "]]]\"";
-            RunExe(fileName, ags);
+            string arguments = "epl Application \"" + GetHomePath() + "\\log\\application-" + DateTime.Now.ToString("yyyy-MM-dd") + ".evtx\" /ow:true /q:\" *[System[(Level < 5) and TimeCreated[timediff(@SystemTime) <= " + days * 24 * 60 * 60 * 1000 + "]]]\"";
+            RunExe(fileName, arguments);
 
-            ags = "epl System \"" + GetHomePath() + "\\log\\system-" + DateTime.Now.ToString("yyyy-MM-dd") + ".evtx\" /ow:true /q:\" *[System[(Level < 5) and TimeCreated[timediff(@SystemTime) <= " + days * 24 * 60 * 60 * 1000 + "]]]\"";
-            RunExe(fileName, ags);
+            arguments = "epl System \"" + GetHomePath() + "\\log\\system-" + DateTime.Now.ToString("yyyy-MM-dd") + ".evtx\" /ow:true /q:\" *[System[(Level < 5) and TimeCreated[timediff(@SystemTime) <= " + days * 24 * 60 * 60 * 1000 + "]]]\"";
+            RunExe(fileName, arguments);
         }
 
         private class LearningItem : IComparable

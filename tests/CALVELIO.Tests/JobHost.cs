@@ -157,7 +157,7 @@ namespace CALVELIO.Tests
         {
             MainForm form = OpenMainForm();
             Answer(Press("OK", "确定"));
-            Call(form, "button1_Click", null, EventArgs.Empty);
+            Call(form, "buttonLearn_Click", null, EventArgs.Empty);
         }
 
         static void Languages()
