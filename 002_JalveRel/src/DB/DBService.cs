@@ -41,23 +41,23 @@ namespace JalveRel.DB
             // SqlConnection is matched by type; the other drivers are matched by a substring of
             // the class name, checked in this order.
             if (conn is System.Data.SqlClient.SqlConnection)
-                return "SQLServer";
+                return Constant.SQLServer;
             string cn = conn.GetType().Name;
             if (cn.Contains("Oracle"))
-                return "Oracle";
+                return Constant.Oracle;
             if (cn.Contains("MySql"))
-                return "MySQL";
+                return Constant.MySQL;
             if (cn.Contains("SQLite"))
-                return "SQLite";
+                return Constant.SQLite;
             if (cn.Contains("Npgsql"))
-                return "PostgreSQL";
+                return Constant.PostgreSQL;
             if (cn.Contains("DB2"))
-                return "DB2";
+                return Constant.DB2;
             if (conn is System.Data.Odbc.OdbcConnection)
-                return "ODBC";
+                return Constant.ODBC;
             if (conn is System.Data.OleDb.OleDbConnection)
-                return "OLEDB";
-            return "Unknown";
+                return Constant.OLEDB;
+            return Constant.UNKNOWN;
         }
 
         /// <summary>
@@ -134,7 +134,7 @@ namespace JalveRel.DB
             //Oracle要到TNS里面分析出SERVICE_NAME
             db = Strings.GetParam(conn.ConnectionString, "SERVICE_NAME", ')');
             if (String.IsNullOrEmpty(db))
-                return "Unknown";
+                return Constant.UNKNOWN;
             else
                 return db;
         }
@@ -155,12 +155,12 @@ namespace JalveRel.DB
         {
             switch (dbType)
             {
-                case "SQLServer": return "1433";
-                case "MySQL": return "3306";
-                case "Oracle": return "1521";
-                case "PostgreSQL": return "5432";
-                case "DB2": return "5000";
-                default: return "Unknown";
+                case Constant.SQLServer: return "1433";
+                case Constant.MySQL: return "3306";
+                case Constant.Oracle: return "1521";
+                case Constant.PostgreSQL: return "5432";
+                case Constant.DB2: return "5000";
+                default: return Constant.UNKNOWN;
             }
         }
 
@@ -178,7 +178,7 @@ namespace JalveRel.DB
             String defaultPort = GetDefaultPort(dbType);
             // SQLite is file based and is always reported as localhost with the "Unknown" default
             // port.
-            if (dbType.Equals("SQLite"))
+            if (dbType.Equals(Constant.SQLite))
                 return "localhost:" + defaultPort;
 
             // Lowercasing makes the key lookups case-insensitive but also lowercases the host

@@ -299,7 +299,7 @@ namespace JalveRel.IO
             StringBuilder result = new StringBuilder(Environments.Length+1024);
             result.Append("{\"host\":\"").Append(JsonSerialize.From(Strings.HostName()));
             result.Append("\", \"appName\":[\"").Append(JsonSerialize.From(app_name));
-            result.Append("\"],\"language\":\"ASP.NET\",\"agentVersion\":\"").Append("3.7.0");
+            result.Append("\"],\"language\":\"ASP.NET\",\"agentVersion\":\"").Append(Constant.AGENT_VERSION);
             result.Append("\",\"config\":{},\"env\":{").Append(Environments);
             result.Append("}}");
 

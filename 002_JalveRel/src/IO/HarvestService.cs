@@ -183,7 +183,7 @@ namespace JalveRel.IO
                 Tool.JsonRequest request = new Tool.JsonRequest(ssl ? "https" : "http",
                     host, port, GetWebProxy(), audit_mode);
                 string query = string.Format("?app={0}&licenseKey={1}&version={2}",
-                    application.Name, key, "1.4.0");
+                    application.Name, key, Tool.Constant.DATA_VERSION);
                 string response = request.Post("getRedirectHost", query, "");
                 if (string.IsNullOrEmpty(response))
                 {
@@ -243,7 +243,7 @@ namespace JalveRel.IO
                 Tool.JsonRequest request = new Tool.JsonRequest(ssl ? "https" : "http",
                     host, port, GetWebProxy(), audit_mode);
                 string query = string.Format("?app={0}&licenseKey={1}&version={2}",
-                    application.Name, key, "1.4.0");
+                    application.Name, key, Tool.Constant.DATA_VERSION);
                 string response = request.Post("initAgentApp", query, application.Config.ToJson());
                 if (string.IsNullOrEmpty(response))
                 {
@@ -303,7 +303,7 @@ namespace JalveRel.IO
             Tool.JsonRequest request = new Tool.JsonRequest(ssl ? "https" : "http",
                 host, port, GetWebProxy(), audit_mode);
             string query = string.Format("?app={0}&licenseKey={1}&version={2}&appSessionKey={3}",
-                application.Name, key, "1.4.0", application.Config.SessionKey);
+                application.Name, key, Tool.Constant.DATA_VERSION, application.Config.SessionKey);
             string response = request.Post("upload", query, data.ToJson(NameIdMap));
             bool success = false;
             // An empty response means the upload failed, but the connection is kept and the data
@@ -366,7 +366,7 @@ namespace JalveRel.IO
             Tool.JsonRequest request = new Tool.JsonRequest(ssl ? "https" : "http",
                 host, port, GetWebProxy(), audit_mode);
             string query = string.Format("?app={0}&licenseKey={1}&version={2}&appSessionKey={3}",
-                application.Name, key, "1.4.0", application.Config.SessionKey);
+                application.Name, key, Tool.Constant.DATA_VERSION, application.Config.SessionKey);
             string response = request.Post("getAgentCommands", query, "");
             if (!string.IsNullOrEmpty(response))
             {

@@ -103,7 +103,7 @@ namespace JalveRel.Metric
             }
             set
             {
-                if (Tool.Notify.DebugEnabled) Tool.Notify.Debug(string.Format("got parent {0}: {1}", "X-Jalverel-Id", value));
+                if (Tool.Notify.DebugEnabled) Tool.Notify.Debug(string.Format("got parent {0}: {1}", X_JALVEREL_ID, value));
                 _TransactionParent = value;
                 // The ";x" parameter of the parent header becomes this transaction's id; ";f=1"
                 // anywhere after position 0 turns on forced tracing.
@@ -399,7 +399,7 @@ namespace JalveRel.Metric
                 // Single quotes are turned into double quotes so the child's data can be read as
                 // JSON, and so the check for "tr" below matches.
                 txData = txData.Replace('\'', '"');
-                if (Tool.Notify.DebugEnabled) Tool.Notify.Debug(string.Format("got response header {0}: {1}", "X-Jalverel-Tx-Data", txData));
+                if (Tool.Notify.DebugEnabled) Tool.Notify.Debug(string.Format("got response header {0}: {1}", X_JALVEREL_DATA, txData));
             }
             if (ExternalList == null) ExternalList = new List<External>();
             External external = new External()
@@ -520,8 +520,8 @@ namespace JalveRel.Metric
             // carrying an exception; HTTP and higher types are kept only if slower than the
             // threshold.
             if (function.Level == 0 ||
-                ((int)function.FunctionType >= (int)FunctionType.HTTP && functionMetric > thresholdTicks) ||
-                ((int)function.FunctionType < (int)FunctionType.HTTP || function.Exception != null))
+                (function.FunctionType >= FunctionType.HTTP && functionMetric > thresholdTicks) ||
+                (function.FunctionType < FunctionType.HTTP || function.Exception != null))
                 CallTree.Add(function);
             // remove function in CallStack
             if (CallStack.Count > 0 && CallStack.Pop() == function)
@@ -746,7 +746,7 @@ namespace JalveRel.Metric
             try
             {
                 //queue duration
-                var queueStart = headers["X-Queue-Start"];
+                var queueStart = headers[X_QUEUE_START];
                 if (queueStart != null)
                 {
                     // "t=" is microseconds and "s=" seconds since the Unix epoch; any other form
@@ -780,17 +780,17 @@ namespace JalveRel.Metric
         }
         public static string getParentJalverelId(NameValueCollection headers)
         {
-            string transactionParent = headers.Get("X-Jalverel-Id");
+            string transactionParent = headers.Get(X_JALVEREL_ID);
             if (string.IsNullOrEmpty(transactionParent))
             {
-                string userAgent = headers.Get("User-Agent");
+                string userAgent = headers.Get(USER_AGENT);
                 if (!string.IsNullOrEmpty(userAgent))
                 {
-                    int index = userAgent.IndexOf("X-Jalverel-Id/");
+                    int index = userAgent.IndexOf(USER_AGENT_JALVEREL);
                     // The User-Agent fallback requires the marker to appear after position 0, then
                     // takes the rest of the string.
                     if (index > 0)
-                        transactionParent = userAgent.Substring(index + "X-Jalverel-Id/".Length);
+                        transactionParent = userAgent.Substring(index + USER_AGENT_JALVEREL.Length);
                 }
             }
             return transactionParent;

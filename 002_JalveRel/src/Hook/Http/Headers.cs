@@ -25,8 +25,8 @@ namespace JalveRel.Hook.Http
 			{
 				if (args != null && args.Length >= 1)
 				{
-					var requrestObject = args[0] as HttpWebRequest;
-					if (requrestObject != null)
+					var requestObject = args[0] as HttpWebRequest;
+					if (requestObject != null)
 					{
 						TAction action = TAction.GetContextAction();
 						if(action!=null && action.Config !=null && action.Config.jalverel_id_secret != null && (action.ForceTrace || action.Config.transaction_tracer_enabled))
@@ -34,8 +34,8 @@ namespace JalveRel.Hook.Http
                             // The header value is the secret followed by ";c=1;x=" and the
                             // transaction id, with ";f=1" added when the trace is forced.
                             string customHead = action.Config.jalverel_id_secret + ";c=1;x=" + action.TransactionId + (action.ForceTrace? ";f=1":"");
-							requrestObject.Headers.Add("X-Jalverel-Id", customHead);
-							Notify.Debug(String.Format("add request header {0}", "X-Jalverel-Id"));
+							requestObject.Headers.Add(Constant.X_JALVEREL_ID, customHead);
+							Notify.Debug(String.Format("add request header {0}", Constant.X_JALVEREL_ID));
 						}
 					}
 				}
@@ -165,11 +165,11 @@ namespace JalveRel.Hook.Http
 			{
 				if (args != null && args.Length >= 1)
 				{
-					var requrestObject = args[0];
-					if (requrestObject != null)
+					var requestObject = args[0];
+					if (requestObject != null)
 					{
 						request.startTicks = Time.CurrentTicks;
-						var url = (requrestObject as HttpWebRequest).RequestUri.ToString();
+						var url = (requestObject as HttpWebRequest).RequestUri.ToString();
 						int index = url.IndexOf('?');
 						if (index > 0) { url = url.Substring(0, index); }
 
@@ -194,8 +194,8 @@ namespace JalveRel.Hook.Http
 					if (action != null)
 					{
 						var response = returnValue as HttpWebResponse;
-						var remote_cat = response.GetResponseHeader("X-Jalverel-Tx-Data");
-						action.SetHttpRequest(URL, startTicks, response.GetHashCode(), (int)response.StatusCode, remote_cat);
+						var txData = response.GetResponseHeader(Constant.X_JALVEREL_DATA);
+						action.SetHttpRequest(URL, startTicks, response.GetHashCode(), (int)response.StatusCode, txData);
 					}
 				}
 			}
