@@ -15,7 +15,7 @@ namespace JalveRel.Module
         /// The script is looked for only in roughly the first 64 KB of output; after that, writes
         /// pass straight through.
         /// </summary>
-        private const int MAX_RUM_POSTION = 65536;
+        private const int MAX_RUM_POSITION = 65536;
         private Boolean HeaderFound;
         private int writtenLen;//记录已经写入的内容长度
         private TAction JalverelAction;
@@ -82,7 +82,7 @@ namespace JalveRel.Module
 
             // writtenLen is checked before it is increased, so the chunk that crosses the limit is
             // still scanned.
-            if (this.HeaderFound || writtenLen > RenderStream.MAX_RUM_POSTION)
+            if (this.HeaderFound || writtenLen > RenderStream.MAX_RUM_POSITION)
             {
                 this.OutputStream.Write(buffer, offset, count);
                 return;
@@ -113,7 +113,7 @@ namespace JalveRel.Module
         {
             // The position returned is relative to offset; writing buffer from offset for
             // injectHeadPartPos bytes emits the part before it.
-            int injectHeadPartPos = Strings.IndexOfRUM(buffer, offset, count, RenderStream.MAX_RUM_POSTION);
+            int injectHeadPartPos = Strings.IndexOfRUM(buffer, offset, count, RenderStream.MAX_RUM_POSITION);
             if (injectHeadPartPos >= 0)//找到了注入位置
             {
                 // HeaderFound is set before the script is built, so a failed build is never
